@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using DLC.ConfigUtility.Common;
 using DLC.ConfigUtility.Types;
-using Microsoft.ConfigurationManagement.DLCIIntegrationDevelopmentKit;
 using smsclictr.automation;
 using Microsoft.ConfigurationManagement.ManagementProvider;
 using Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine;
@@ -87,20 +86,6 @@ namespace sccmutilities
                 DLCUtilLogger.Instance.WriteServerError(string.Empty, "SCCMProxy::GetIdracMacAddresses() - " + errorString);
             }
             return hostMacAddr;
-        }
-
-        // Escapes a value that is placed inside a quoted WQL string literal
-        private static string EscapeWqlValue(string value)
-        {
-            // A null input is returned as null, and string.Format then writes it as an empty
-            // literal.
-            if (value == null)
-            {
-                return value;
-            }
-            // Backslashes are doubled first, so the backslashes added before quotes are not
-            // doubled again. Worked example: O'Neil becomes O\'Neil, and a\b becomes a\\b.
-            return value.Replace("\\", "\\\\").Replace("'", "\\'");
         }
 
         /// <summary>
@@ -487,18 +472,18 @@ namespace sccmutilities
                         break;
 
                         }
-                        Logger.getLogger().Info("Found DDR path: " + CfgMgrInbox);
+                        DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "Found DDR path: " + CfgMgrInbox);
                     }              
                 }
                 else
                 {
                     error = "Connection param is NULL";
-                    Logger.getLogger().Error("SCCMProxy::getSmsDDRInboxPath() " + error);
+                    DLCUtilLogger.Instance.WriteServerError(string.Empty, "SCCMProxy::getSmsDDRInboxPath() " + error);
                 }
             }
             catch (Exception ex)
             {
-                Logger.getLogger().Error("SCCMProxy::getSmsDDRInboxPath():" + ex.Message);
+                DLCUtilLogger.Instance.WriteServerError(string.Empty, "SCCMProxy::getSmsDDRInboxPath():" + ex.Message);
             }
             return CfgMgrInbox;
         }
@@ -526,7 +511,7 @@ namespace sccmutilities
             List<IResultObject> sccmTorritixCollections = this.execWmiQueryWrapper(query, out error);
             if (!String.IsNullOrEmpty(error))
             {
-                Logger.getLogger().Info("Error querying for Torritix collections in Configuration Manager: " + error);
+                DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "Error querying for Torritix collections in Configuration Manager: " + error);
                 return false;
             }
 
@@ -534,7 +519,7 @@ namespace sccmutilities
             // further.
             if ((sccmTorritixCollections == null) || (sccmTorritixCollections.Count <= 0))
             {
-                Logger.getLogger().Error("No Torritix collections present in Configuration Manager");
+                DLCUtilLogger.Instance.WriteServerError(string.Empty, "No Torritix collections present in Configuration Manager");
                 return false;
             }
 
@@ -542,14 +527,14 @@ namespace sccmutilities
             List<IResultObject> sccmIdracs = this.execWmiQueryWrapper(query, out error);
             if (!string.IsNullOrEmpty(error))
             {
-                Logger.getLogger().Error("Error querying for Torritix Lifecycle Controller Servers in Configuration Manager : " + error);
+                DLCUtilLogger.Instance.WriteServerError(string.Empty, "Error querying for Torritix Lifecycle Controller Servers in Configuration Manager : " + error);
                 return false;
             }
 
             // Having no controllers at all counts as success, since there is nothing to update.
             if ((sccmIdracs == null) || (sccmIdracs.Count <= 0))
             {
-                Logger.getLogger().Info("No Torritix LifeCycle Controllers found in Configuration Manager");
+                DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "No Torritix LifeCycle Controllers found in Configuration Manager");
                 return true;
             }
 
@@ -558,7 +543,7 @@ namespace sccmutilities
             {
                 wmiObj.Get();
 
-                Logger.getLogger().Info("Checking for Torritix LifeCycle Controllers with SMBIOSGUID property");
+                DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "Checking for Torritix LifeCycle Controllers with SMBIOSGUID property");
                 if (wmiObj.PropertyNames.Contains("SMBIOSGUID"))
                 {
                     // Once any record shows that the SMBIOSGUID property exists, the full list is
@@ -570,7 +555,7 @@ namespace sccmutilities
                     if (string.IsNullOrEmpty(error))
                         break;
 
-                    Logger.getLogger().Error("Error querying for Torritix Lifecycle Controller Servers in Configuration Manager : " + error);
+                    DLCUtilLogger.Instance.WriteServerError(string.Empty, "Error querying for Torritix Lifecycle Controller Servers in Configuration Manager : " + error);
                     return false;
                 }
             }
@@ -580,7 +565,7 @@ namespace sccmutilities
             // counts as success.
             if ((sccmIdracs == null) || (sccmIdracs.Count <= 0))
             {
-                Logger.getLogger().Info("All Lifecycle Controllers in the Torritix collection are up to date");                
+                DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "All Lifecycle Controllers in the Torritix collection are up to date");                
                 return true;
             }
 
@@ -594,7 +579,7 @@ namespace sccmutilities
             error = getWSManCredentials(out user, out pass, out trustCert, out skipCnCheck);
             if (!string.IsNullOrEmpty(error))
             {
-                Logger.getLogger().Error("Unable to get WSMan credentials from Configuration Manager : " + error);
+                DLCUtilLogger.Instance.WriteServerError(string.Empty, "Unable to get WSMan credentials from Configuration Manager : " + error);
                 return false;
             }
 
@@ -620,13 +605,13 @@ namespace sccmutilities
                     hostmacaddresses = wsman.getHostMacAddresses(out error);
                     if (!(String.IsNullOrEmpty(error)) || (hostmacaddresses == null))
                     {
-                        Logger.getLogger().Error(hostname + ": Getting host macaddresses failed with error - " + error);
+                        DLCUtilLogger.Instance.WriteServerError(string.Empty, hostname + ": Getting host macaddresses failed with error - " + error);
                         continue;
                     }
                 }
                 else
                 {
-                    Logger.getLogger().Error(hostname + ": Unable to launch WSMAN connection");
+                    DLCUtilLogger.Instance.WriteServerError(string.Empty, hostname + ": Unable to launch WSMAN connection");
                     continue;
                 }
 
@@ -634,7 +619,7 @@ namespace sccmutilities
                 // to a system record in the site.
                 if (ActiveIdrac(hostmacaddresses, this))
                 {
-                    Logger.getLogger().Info(hostname + ": Getting SystemView for IDRAC with IP: " + ip);
+                    DLCUtilLogger.Instance.WriteServerInfo(string.Empty, hostname + ": Getting SystemView for IDRAC with IP: " + ip);
 
                     //the MAc address link was found.. now call wsman to get the platformguid.
                     WSSystemView wssysView = new WSSystemView(ip, new AuthInfo(user, pass, trustCert, skipCnCheck));
@@ -643,7 +628,7 @@ namespace sccmutilities
 
                     if ((sysView == null) || string.IsNullOrEmpty(sysView.PlatformGUID))
                     {
-                        Logger.getLogger().Warn(hostname + ": Unable to get SystemView enumeration from LifeCycle Controller");
+                        DLCUtilLogger.Instance.WriteServerWarn(string.Empty, hostname + ": Unable to get SystemView enumeration from LifeCycle Controller");
                         success = false;
                         continue; //failed in getting the datafrom ip.. dont made anymore process. go to next ip.
                     }
@@ -655,12 +640,12 @@ namespace sccmutilities
                     // as failed for that host.
                     if ((sysView == null) || (smbiosguid.Equals(ZeroGUID)))
                     {
-                        Logger.getLogger().Warn(hostname + ": No SystemView info or invalid GUID");
-                        Logger.getLogger().Warn(hostname + ": Please upgrade firmware for " + hostname + " and rerun this utility");
+                        DLCUtilLogger.Instance.WriteServerWarn(string.Empty, hostname + ": No SystemView info or invalid GUID");
+                        DLCUtilLogger.Instance.WriteServerWarn(string.Empty, hostname + ": Please upgrade firmware for " + hostname + " and rerun this utility");
                         success = false;
                         continue;
                     }
-                    Logger.getLogger().Info(hostname + ": SMBIOSGUID -  " + smbiosguid);
+                    DLCUtilLogger.Instance.WriteServerInfo(string.Empty, hostname + ": SMBIOSGUID -  " + smbiosguid);
 
                     // The MAC addresses are flagged as the key, so the site matches this record to
                     // the existing controller entry and updates its SMBIOS GUID and Model.
@@ -686,7 +671,7 @@ namespace sccmutilities
                     // This joins the path with a backslash, while the Update* methods pass the
                     // inbox value to string.Format with the file name as argument {0}.
                     ddrIdrac.DDRWrite(CfgMgrInbox + "\\" + ddrFile);
-                    Logger.getLogger().Info(hostname + ": Successfuly processed SMS_R_IDRAC record");
+                    DLCUtilLogger.Instance.WriteServerInfo(string.Empty, hostname + ": Successfuly processed SMS_R_IDRAC record");
 
                     //get SMBIOS GUID from corresponding system record
                     string SmBiosGuid = this.getSmBiosGuidFromHostname(hostname, out error);
@@ -694,13 +679,13 @@ namespace sccmutilities
                     // host name.
                     if (SmBiosGuid == null)
                     {
-                        Logger.getLogger().Info(hostname + ": Updating SMS_R_SYSTEM with SMBIOSGUID");
+                        DLCUtilLogger.Instance.WriteServerInfo(string.Empty, hostname + ": Updating SMS_R_SYSTEM with SMBIOSGUID");
 
                         query = string.Format("select * from SMS_R_SYSTEM WHERE NETBIOSNAME='" + EscapeWqlValue(hostname) + "'");
                         List<IResultObject> sccmSystems = this.execWmiQueryWrapper(query, out error);
                         if (!string.IsNullOrEmpty(error))
                         {
-                            Logger.getLogger().Error(hostname + ": Error querying SMS_R_SYSTEM - " + error);
+                            DLCUtilLogger.Instance.WriteServerError(string.Empty, hostname + ": Error querying SMS_R_SYSTEM - " + error);
                             success = false;
                             continue;
                         }
@@ -733,18 +718,18 @@ namespace sccmutilities
                                 ddrFile = "System-" + hostname.Trim() + ".ddr";
 
                                 ddrSystem.DDRWrite(CfgMgrInbox + "\\" + ddrFile);
-                                Logger.getLogger().Info(hostname + ": Successfuly processed SMS_R_SYSTEM record");
+                                DLCUtilLogger.Instance.WriteServerInfo(string.Empty, hostname + ": Successfuly processed SMS_R_SYSTEM record");
 
                                 break;
                             }
                         } 
                         else
-                            Logger.getLogger().Info(hostname + ": No matching records found in SMS_R_SYSTEM");
+                            DLCUtilLogger.Instance.WriteServerInfo(string.Empty, hostname + ": No matching records found in SMS_R_SYSTEM");
                     }
                 }
                 else
                 {
-                    Logger.getLogger().Info(hostname + ": Torritix LifeCycle Controller not active in ConfigMgr");
+                    DLCUtilLogger.Instance.WriteServerInfo(string.Empty, hostname + ": Torritix LifeCycle Controller not active in ConfigMgr");
                 }
             }
             return success;
@@ -768,7 +753,7 @@ namespace sccmutilities
 
                     if (!string.IsNullOrEmpty(error))
                     {
-                        Logger.getLogger().Error("Error querying SMS_R_SYSTEM - " + error);
+                        DLCUtilLogger.Instance.WriteServerError(string.Empty, "Error querying SMS_R_SYSTEM - " + error);
                         continue;
                     }
 

@@ -39,9 +39,15 @@ namespace sccmutilities
             RaiseWarningStatusMsg		// Warning
         }
 
+        public enum StatusMessageType
+        {
+            Milestone,
+            Detail,
+            Audit
+        }
+
         public delegate void DDRWriteCompletedDelegate(Object torritixSystem);
 
-        private static DDRWriteCompletedDelegate f = null;
         public static string iDracTempUName = "admin";
         public static string iDracTempUPas = "<idrac-password-placeholder>";
         #endregion
@@ -503,19 +509,6 @@ namespace sccmutilities
 
             return isValid;
             
-        }
-
-        /// <summary>
-        /// Escapes a value for use inside a quoted WQL string.
-        /// </summary>
-        private static string EscapeWqlValue(string value)
-        {
-            if (value == null)
-                return null;
-            // Backslashes are doubled before quotes are escaped. In the other order, the backslash
-            // added before each quote would itself be doubled: for example, O'Brien would become
-            // O\\'Brien instead of O\'Brien.
-            return value.Replace("\\", "\\\\").Replace("'", "\\'");
         }
     }
 }

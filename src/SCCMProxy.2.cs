@@ -1,14 +1,10 @@
 namespace sccmutilities
 {
     using DLC.ConfigUtility.Common;
-    using DLC.ConfigUtility.CoreUtilities;
     using DLC.ConfigUtility.Types;
     using LookupTable = System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>;
     using Microsoft.ConfigurationManagement.ManagementProvider;
     using Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine;
-    using Microsoft.ConfigurationManagement.SrpAdapter;
-    using Microsoft.ConfigurationManagement.DLCIUtility;
-    using Microsoft.ConfigurationManagement.DLCIIntegrationDevelopmentKit;
     using Microsoft.Win32;
     using System;
     using System.Collections.Generic;
@@ -26,7 +22,6 @@ namespace sccmutilities
     using System.Threading;
     using utils;
     using wsmanutilities;
-    using AdminUI.WqlQueryEngine;
 
 
 
@@ -626,9 +621,9 @@ namespace sccmutilities
                             tempStr = CreateNewHostForImportTorritixServers(IPAddress[0], username, password, hostName,
                                                                              skipCAcheck, skipCNcheck, sccmHost, sccmUser,
                                                                              sccmPass, threadIdent, collection, idx, isLicensed, serviceTag, nodeID, customcollection, customcollectionqueryid);
-                            if (f != null)
+                            if (WriteCompleted != null)
                             {
-                                f(new KeyValuePair<string, string>(IPAddress[0], tempStr));
+                                WriteCompleted(new KeyValuePair<string, string>(IPAddress[0], tempStr));
                                 // The five-second pause before signalling delays the waiter after
                                 // the callback has already received the result.
                                 Thread.Sleep(5000);

@@ -19,23 +19,6 @@ namespace sccmutilities
     public partial class SCCMProxy
     {
         /// <summary>
-        /// Makes a value safe to place inside a single-quoted WQL string literal.
-        /// </summary>
-        private static string EscapeWqlString(string value)
-        {
-            // A null value yields an empty string, so callers with a null host name query for
-            // NetbiosName = '' instead of failing on the format call.
-            if (value == null)
-            {
-                return string.Empty;
-            }
-            // Backslashes must be doubled before quotes are escaped; in the other order the
-            // backslash added for each quote would itself be doubled. For example, O'Neil becomes
-            // O\'Neil and a\b becomes a\\b.
-            return value.Replace("\\", "\\\\").Replace("'", "\\'");
-        }
-
-        /// <summary>
         /// Rewrites the SMS_R_iDRAC record for hostName with a new IP address, copying the other
         /// fields from the stored record. Returns true only when a DDR file was written.
         /// </summary>
@@ -633,7 +616,7 @@ namespace sccmutilities
             {
                 if (conn != null)
                 {
-                    string query = "SELECT * from SMS_Dell_OOBConfig_Settings WHERE ResourceID=1";
+                    string query = "SELECT * from SMS_Torritix_OOBConfig_Settings WHERE ResourceID=1";
                     DLCIWMIConnector smsWmiClient = DLCIWMIConnector.GetDLCIWMIConnector(GetSiteServerName(conn));
                     ManagementObjectCollection resultSet = smsWmiClient.GetInstances(query);
                     if (resultSet != null && resultSet.Count > 0)

@@ -11,22 +11,6 @@ namespace sccmutilities
     public partial class SCCMProxy
     {
         /// <summary>
-        /// Backslashes are doubled before quotes are escaped, so the backslash added in front of
-        /// each quote is not doubled again. For example, O'Brien becomes O\'Brien and a\b becomes
-        /// a\\b. A null input returns null rather than an empty string.
-        /// </summary>
-        private static string EscapeWqlString(string value)
-        {
-            if (value == null)
-            {
-                return null;
-            }
-            // The order of these two Replace calls matters: swapping them would turn O'Brien into
-            // O\\'Brien, which ends the quoted literal early.
-            return value.Replace("\\", "\\\\").Replace("'", "\\'");
-        }
-
-        /// <summary>
         /// Returns boot image package names in name order. On a null connection, a null result or
         /// an SmsException, it returns whatever was collected, possibly nothing, with errorString
         /// set. errorString is assigned on every path because it is an out parameter.

@@ -885,19 +885,5 @@ namespace sccmutilities
 
 
         #endregion
-
-        /// <summary>
-        /// Escapes a value for use inside a single-quoted WQL string literal. A null input is
-        /// returned as null.
-        /// </summary>
-        private static string EscapeWqlValue(string value)
-        {
-            if (value == null)
-                return null;
-            // Backslashes must be doubled before quotes are escaped. If the order were reversed,
-            // the backslash added in front of each quote would be doubled too. For example, O'Neil
-            // becomes O\'Neil, and a\b becomes a\\b.
-            return value.Replace("\\", "\\\\").Replace("'", "\\'");
-        }
     }
 }

@@ -510,18 +510,6 @@ namespace sccmutilities
             return lstAdvertIds;
         }
 
-        private static string EscapeWqlValue(string value)
-        {
-            if (value == null)
-            {
-                return null;
-            }
-            // Backslashes are doubled before quotes are escaped. If the order were reversed, the
-            // backslash added in front of each quote would itself be doubled, leaving the quote
-            // unescaped. For example, a'b becomes a\'b and a\b becomes a\\b. Null passes through
-            // as null.
-            return value.Replace("\\", "\\\\").Replace("'", "\\'");
-        }
         #endregion Common Read/Write Operations
 
         #region Write Operations
