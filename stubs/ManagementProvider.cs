@@ -414,13 +414,19 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider
             return target.Stored;
         }
 
-        /// <summary>Finds the system record of NetbiosName, or creates it with the next ResourceID.</summary>
+        /// <summary>
+        /// Finds the system record with the NetbiosName, MACAddress or SMBIOSGUID given, or creates
+        /// one with the next ResourceID.
+        /// </summary>
         private static void ImportMachineEntry(ConnectionManagerBase connection, Dictionary<string, object> inParams, WmiData result)
         {
             string netbiosName = Param(inParams, "NetbiosName") as string;
+            string mac = Param(inParams, "MACAddress") as string;
+            string guid = Param(inParams, "SMBIOSGUID") as string;
             List<WmiData> instances = Repository.Namespace(connection.Server, connection.NamespacePath);
             List<WmiData> systems = instances.Where(i => Repository.IsClass(i, "SMS_R_System")).ToList();
-            WmiData system = systems.FirstOrDefault(i => string.Equals(i["NetbiosName"] as string, netbiosName, StringComparison.OrdinalIgnoreCase));
+            WmiData system = systems.FirstOrDefault(i => Same(i["NetbiosName"], netbiosName) || Same(i["SMBIOSGUID"], guid)
+                || ((i["MACAddresses"] as Array) ?? new object[0]).Cast<object>().Any(m => Same(m, mac)));
             bool exists = system != null;
             if (!exists)
             {
@@ -433,14 +439,19 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider
             }
             if (!exists || true.Equals(Param(inParams, "OverwriteExistingRecord")))
             {
-                system.Values["MACAddresses"] = new[] { Param(inParams, "MACAddress") as string };
-                if (Param(inParams, "SMBIOSGUID") != null)
+                system.Values["MACAddresses"] = new[] { mac };
+                if (guid != null)
                 {
-                    system.Values["SMBIOSGUID"] = Param(inParams, "SMBIOSGUID");
+                    system.Values["SMBIOSGUID"] = guid;
                 }
             }
             result.Values["ResourceID"] = system["ResourceID"];
             result.Values["MachineExists"] = exists;
+        }
+
+        private static bool Same(object value, string text)
+        {
+            return text != null && string.Equals(Repository.Text(value), text, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>Keeps a collection's query rules in its CollectionRules.</summary>
