@@ -107,10 +107,10 @@ namespace sccmutilities
                         shareInfo.SHARE = result[SHARENAME].ToString();
                         shareInfo.USER = result[USERNAME].ToString();
                         shareInfo.CTX = result[LAUNCHCONTEXT].ToString();
-                        // RESOURCEID is parsed as uint; a stored value that is negative or not
-                        // numeric throws, and the whole fetch then returns null rather than a
-                        // partial list.
-                        shareInfo.KEY = uint.Parse(result[RESOURCEID].ToString());
+                        // RESOURCEID is written as a signed hash code, so it is read as a number
+                        // and kept as its unsigned bits; a stored value that is not numeric
+                        // throws, and the whole fetch then returns null rather than a partial list.
+                        shareInfo.KEY = unchecked((uint)long.Parse(result[RESOURCEID].ToString()));
                         shareList.Add(shareInfo);
                     }
                     return shareList;

@@ -79,7 +79,7 @@ namespace sccmutilities
                         share.SHARE = shareInfo[SHARENAME].ToString();
                         share.USER = shareInfo[USERNAME].ToString();
                         share.CTX = shareInfo[LAUNCHCONTEXT].ToString();
-                        share.KEY = uint.Parse(shareInfo[RESOURCEID].ToString());
+                        share.KEY = unchecked((uint)long.Parse(shareInfo[RESOURCEID].ToString()));
 
                         shareInfoCollection.Add(share);
                     }

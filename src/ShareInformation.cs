@@ -159,9 +159,8 @@ namespace sccmutilities
                         share.SHARE = shareInfo[SHARENAME].ToString();
                         share.USER = shareInfo[USERNAME].ToString();
                         share.CTX = shareInfo[LAUNCHCONTEXT].ToString();
-                        // A negative stored ResourceID makes uint.Parse throw, and the whole fetch
-                        // then returns null.
-                        share.KEY = uint.Parse(shareInfo[RESOURCEID].ToString());
+                        // The stored ResourceID is a signed hash code; its bits are kept as the key.
+                        share.KEY = unchecked((uint)long.Parse(shareInfo[RESOURCEID].ToString()));
 
                         shareInfoCollection.Add(share);
                     }
