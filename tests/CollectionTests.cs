@@ -35,16 +35,18 @@ public class CollectionTests
         string error;
         Assert.True(SCCMProxy.CreateDynamicCollectionForSCCM2012(connection, "SMS00001", "Limited", "limited", true, "SELECT * FROM SMS_R_System WHERE Client = 1", "Clients", true, out error));
         Assert.True(SCCMProxy.CreateDynamicCollection(connection, "Top", "top", true, "SELECT * FROM SMS_R_iDRAC", "Idracs", true, out error));
-        Assert.True(SCCMProxy.CreateSubCollection(connection, SCCMProxy.getCollectionID(connection, "Top"), "Sub", "sub", true, "SELECT * FROM SMS_R_iDRAC WHERE Licensed = 'Yes'", "Licensed", true, out error));
+        site.Add("SMS_Collection", "CollectionID", "CMK00100", "Name", "Racks", "CurrentStatus", 1);
+        Assert.True(SCCMProxy.CreateSubCollection(connection, "CMK00100", "Sub", "sub", true, "SELECT * FROM SMS_R_iDRAC WHERE Licensed = 'Yes'", "Licensed", true, out error));
 
         var limited = site.Find("SMS_Collection", "Name", "Limited");
         Assert.Equal(new object[] { "CMK00001", "limited", "SMS00001", 5 },
             new[] { limited["CollectionID"], limited["Comment"], limited["LimitToCollectionID"], limited["CurrentStatus"] });
         Assert.Equal(new[] { "Clients: SELECT * FROM SMS_R_System WHERE Client = 1" }, site.Rules("Limited"));
+        Assert.Equal(new[] { "Idracs: SELECT * FROM SMS_R_iDRAC" }, site.Rules("Top"));
         Assert.Equal("COLLROOT", site.Parent("Top"));
-        Assert.Equal("CMK00002", site.Parent("Sub"));
+        Assert.Equal("CMK00100", site.Parent("Sub"));
         Assert.Equal(new[] { "Licensed: SELECT * FROM SMS_R_iDRAC WHERE Licensed = 'Yes'" }, site.Rules("Sub"));
-        Assert.Equal(CollectionStatus.AwaitingRefresh, SCCMProxy.GetCollectionStatus(connection, "CMK00002"));
+        Assert.Equal(CollectionStatus.AwaitingRefresh, SCCMProxy.GetCollectionStatus(connection, "CMK00100"));
 
         // The collection is saved before its rule, so a rule that does not parse leaves it empty.
         Assert.False(SCCMProxy.CreateDynamicCollection(connection, "Broken", "broken", true, "SELECT FROM", "Bad", true, out error));
@@ -124,7 +126,9 @@ public class CollectionTests
     {
         var site = WithParent("coll-import", "CIM");
         SCCMProxy.createCollectionsForImportTorritixServers(site.Connect(), Me, "Rack 7", true);
-        Assert.Equal(SCCMProxy.getCollectionID(site.Connect(), Parent), site.Find("SMS_Collection", "Name", "Rack 7")["LimitToCollectionID"]);
+        var collection = site.Find("SMS_Collection", "Name", "Rack 7");
+        Assert.Equal(SCCMProxy.getCollectionID(site.Connect(), Parent), collection["LimitToCollectionID"]);
+        Assert.Equal("Device collection of all Torritix servers imported through the import server Profile from Tasks node", collection["Comment"]);
         Assert.Equal(new[] { "11G_Torritix_Import_Servers: " + Join + "SMS_R_iDRAC.ProvisioningMethod= \"Imported\" AND SMS_R_iDRAC.Licensed= \"Yes\"" }, site.Rules("Rack 7"));
     }
 
@@ -145,7 +149,9 @@ public class CollectionTests
         string error;
         Assert.True(SCCMProxy.CreateNonWinCollection("ESXi hosts", "coll-nonwin", string.Empty, null, out error, "VMware ESXi"));
         Assert.Equal(new[] { "DLCI_VMwareESXi_OS_Rule: " + Join + "SMS_R_iDRAC.Licensed= \"Yes\" AND SMS_R_iDRAC.OSName like '%VMware ESXi%'" }, site.Rules("ESXi hosts"));
-        Assert.Equal(SCCMProxy.getCollectionID(site.Connect(), Parent), site.Find("SMS_Collection", "Name", "ESXi hosts")["LimitToCollectionID"]);
+        var collection = site.Find("SMS_Collection", "Name", "ESXi hosts");
+        Assert.Equal(SCCMProxy.getCollectionID(site.Connect(), Parent), collection["LimitToCollectionID"]);
+        Assert.Equal("Device collection of all ESXi host deployed through server setup ", collection["Comment"]);
     }
 
     [Fact]
