@@ -130,12 +130,12 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider
             }
         }
 
-        internal IResultObject Rows(Func<List<WmiData>> select)
+        internal IResultObject Rows(Func<List<KeyValuePair<WmiData, WmiData>>> select)
         {
             Connected();
             try
             {
-                return new ResultObject(select().Select(stored => new ResultObject(this, Repository.Load(Server, NamespacePath, stored), stored)).ToList());
+                return new ResultObject(select().Select(row => new ResultObject(this, row.Value, row.Key)).ToList());
             }
             catch (WqlException e)
             {

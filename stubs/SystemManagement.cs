@@ -69,7 +69,7 @@ namespace System.Management
 
         WmiData IHasData.Data
         {
-            get { return data; }
+            get { return Data; }
         }
 
         /// <summary>An unset property reads as null.</summary>
@@ -175,7 +175,7 @@ namespace System.Management
         {
             return ManagementObject.Call(() => new ManagementObjectCollection(
                 Repository.Query(scope.Server, scope.NamespacePath, query.QueryString)
-                    .Select(stored => new ManagementObject(scope, Repository.Load(scope.Server, scope.NamespacePath, stored), stored))
+                    .Select(row => new ManagementObject(scope, row.Value, row.Key))
                     .ToList()));
         }
     }

@@ -151,13 +151,16 @@ namespace StandIn
             }
         }
 
-        /// <summary>Runs a query; returns the stored instances, in order. Throws WqlException.</summary>
-        public static List<WmiData> Query(string server, string path, string wql)
+        /// <summary>
+        /// Runs a query; gives each selected stored instance (Key) with a copy of it (Value), in
+        /// order. Throws WqlException.
+        /// </summary>
+        public static List<KeyValuePair<WmiData, WmiData>> Query(string server, string path, string wql)
         {
             return Select(server, path, Wql.Parse(wql));
         }
 
-        public static List<WmiData> Select(string server, string path, WqlQuery query)
+        public static List<KeyValuePair<WmiData, WmiData>> Select(string server, string path, WqlQuery query)
         {
             if (query.HasJoin)
             {
@@ -171,7 +174,7 @@ namespace StandIn
                     var ordered = rows.OrderBy(i => i[query.OrderBy], Wql.ValueComparer);
                     rows = (query.Descending ? ordered.Reverse() : ordered).ToList();
                 }
-                return rows;
+                return rows.Select(i => new KeyValuePair<WmiData, WmiData>(i, i.Clone())).ToList();
             }
         }
 
