@@ -235,12 +235,11 @@ namespace sccmutilities
                     
                     foreach (ManagementObject manobj in instanceCol)
                     {
-                        // schedule is overwritten for every row read, so on return it holds the
-                        // prefix of the last row examined, matching or not; empty when there is
-                        // none.
-                        string ipValue = GetIPValue(manobj[IPADDRESS].ToString(), out schedule);
+                        string rowSchedule;
+                        string ipValue = GetIPValue(manobj[IPADDRESS].ToString(), out rowSchedule);
                         if (string.Compare(ipValue, ip, true) == 0)
                         {
+                            schedule = rowSchedule;
                             BackUpShareManagement managementobj = new BackUpShareManagement(siteServerName);
                             managementobj.ResourceID = manobj[RESOURCEID].ToString();
                             managementobj.IP = ipValue;

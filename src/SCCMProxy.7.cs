@@ -174,9 +174,7 @@ namespace sccmutilities
             var metadata = new Dictionary<string, string>();
             errorString = string.Empty;
 
-            // Checks the instance connection, but all queries below go through the connection
-            // parameter. A null parameter with a non-null instance connection gets past this test.
-            if (wqlconnection != null)
+            if (connection != null)
             {
                 if (string.IsNullOrEmpty(HostName))
                 {

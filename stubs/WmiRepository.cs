@@ -637,7 +637,13 @@ namespace StandIn
         private static bool Number(object value, out double number)
         {
             number = 0;
-            if (value == null || value is bool || value is Array)
+            if (value is bool)
+            {
+                // WMI's WQL compares a Boolean with 1 and 0 as true and false.
+                number = (bool)value ? 1 : 0;
+                return true;
+            }
+            if (value == null || value is Array)
             {
                 return false;
             }

@@ -55,6 +55,8 @@ public class LookupTests
         Assert.Equal("127.0.0.5", proxy.getIdracKeyValuePairs("SRV0001", out error)["IPAddresses"]);
         Assert.Equal("Discovered", SCCMProxy.getIdracKeyValuePairs("look-idrac", string.Empty, null, "SRV0001", out error)["ProvisioningMethod"]);
         Assert.Equal("SRV0001", proxy.getIdracKeyValuePairsFromGuid("web01", out error)["NetbiosName"]);
+        var unconnected = new SCCMProxy("look-no-site", string.Empty, null);
+        Assert.Equal("SRV0001", unconnected.getIdracKeyValuePairsFromGuid(site.Connect(), "web01", out error)["NetbiosName"]);
         Assert.Equal("SRV0001", proxy.GetiDRACPropertyList("101")["NetbiosName"]);
         Assert.Equal("SRV0002", proxy.GetiDRACPropertyList("102")["NetbiosName"]);
         Assert.Equal(new[] { "Windows Server 2019", "Windows Server 2022" }, proxy.getDriverPackListForIdrac("web01", out error));
@@ -158,8 +160,8 @@ public class LookupTests
         site.Add("SMS_CollectToSubCollect", "parentCollectionID", "COLLROOT", "subCollectionID", "ADV00010");
         site.Add("SMS_CollectToSubCollect", "parentCollectionID", "ADV00010", "subCollectionID", "ADV00011");
         site.Add("SMS_Advertisement", "AdvertisementName", "Deploy OS", "CollectionID", "ADV00011", "PresentTime", "20261201000000.000000+***",
-            "ExpirationTime", "20271201000000.000000+***", "AdvertFlags", 32, "IncludeSubCollection", 0);
-        site.Add("SMS_Advertisement", "AdvertisementName", "Patch", "CollectionID", "ADV00010", "AdvertFlags", 0, "IncludeSubCollection", 1);
+            "ExpirationTime", "20271201000000.000000+***", "AdvertFlags", 32, "IncludeSubCollection", false);
+        site.Add("SMS_Advertisement", "AdvertisementName", "Patch", "CollectionID", "ADV00010", "AdvertFlags", 0, "IncludeSubCollection", true);
         var proxy = site.Proxy();
         string error;
 

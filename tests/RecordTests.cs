@@ -84,8 +84,8 @@ public class RecordTests
         var site = new Site("backup-files", "BAK");
         var backups = new BackUpShareManagement("backup-files");
         Assert.True(backups.persist("127.0.0.60", "exports", "export", "/exports/rack1", "first"));
-        Assert.True(backups.persist("127.0.0.61", "exports", "export", "/exports/rack1", "third"));
         Assert.True(backups.persist("127.0.0.60", "exports", "export", "/exports/rack1", "second", "schedule"));
+        Assert.True(backups.persist("127.0.0.61", "exports", "export", "/exports/rack1", "third"));
         string schedule;
 
         var byShare = backups.fetch("127.0.0.60", "exports", "export", null, out schedule);
