@@ -143,12 +143,15 @@ namespace sccmutilities
                 if (managementObject != null)
                 {
 
-                    RandomNumberGenerator rng = RandomNumberGenerator.Create();
+                    byte[] key = new byte[4];
+                    using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                    {
+                        rng.GetBytes(key);
+                    }
 
-                    // The stored ResourceID is the hash code of the generator object, not a random
-                    // draw from it; fetch later parses it back with Int32.Parse, so it must stay
-                    // an integer.
-                    managementObject[RESOURCEID] = rng.GetHashCode();
+                    // The stored ResourceID is a random draw from the generator; fetch later parses
+                    // it back with Int32.Parse, so it must stay an integer.
+                    managementObject[RESOURCEID] = BitConverter.ToInt32(key, 0);
                     managementObject[SHARENAME] = shareName;
                     managementObject[BACKUPFILELOCATION] = backuplocation;
                     managementObject[BACKUPFILEPREFIX] = backupprefix;
@@ -179,9 +182,13 @@ namespace sccmutilities
                 if (managementObject != null)
                 {
 
-                    RandomNumberGenerator rng = RandomNumberGenerator.Create();
+                    byte[] key = new byte[4];
+                    using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                    {
+                        rng.GetBytes(key);
+                    }
 
-                    managementObject[RESOURCEID] = rng.GetHashCode();
+                    managementObject[RESOURCEID] = BitConverter.ToInt32(key, 0);
                     managementObject[SHARENAME] = shareName;
                     managementObject[BACKUPFILELOCATION] = backuplocation;
                     managementObject[BACKUPFILEPREFIX] = backupprefix;

@@ -50,12 +50,15 @@ namespace sccmutilities
                 ManagementObject wmiInstance = _dlciConnection.CreateInstance("SMS_Torritix_DLCI_FTPDownload_Share_Information");
                 if (wmiInstance != null)
                 {
-                    var givenstring = RandomNumberGenerator.Create();
+                    byte[] key = new byte[4];
+                    using (var givenstring = RandomNumberGenerator.Create())
+                    {
+                        givenstring.GetBytes(key);
+                    }
 
-                    // RESOURCEID takes the hash code of a newly created generator object, so it is
-                    // not derived from ip, share or user, and the same share can be stored twice
-                    // under different keys.
-                    wmiInstance[RESOURCEID] = givenstring.GetHashCode();
+                    // RESOURCEID is a random number, not derived from ip, share or user, so the same
+                    // share can be stored twice under different keys.
+                    wmiInstance[RESOURCEID] = BitConverter.ToInt32(key, 0);
                     wmiInstance[IPADDRESS] = ip;
                     wmiInstance[SHARENAME] = shareName;
                     wmiInstance[USERNAME] = user;
@@ -107,7 +110,7 @@ namespace sccmutilities
                         shareInfo.SHARE = result[SHARENAME].ToString();
                         shareInfo.USER = result[USERNAME].ToString();
                         shareInfo.CTX = result[LAUNCHCONTEXT].ToString();
-                        // RESOURCEID is written as a signed hash code, so it is read as a number
+                        // RESOURCEID is written as a signed number, so it is read as a number
                         // and kept as its unsigned bits; a stored value that is not numeric
                         // throws, and the whole fetch then returns null rather than a partial list.
                         shareInfo.KEY = unchecked((uint)long.Parse(result[RESOURCEID].ToString()));

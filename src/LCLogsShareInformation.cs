@@ -38,8 +38,12 @@ namespace sccmutilities
 
                     if (instance != null)
                     {
-                        RandomNumberGenerator rng = RandomNumberGenerator.Create();
-                        instance[RESOURCEID] = rng.GetHashCode();
+                        byte[] key = new byte[4];
+                        using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                        {
+                            rng.GetBytes(key);
+                        }
+                        instance[RESOURCEID] = BitConverter.ToInt32(key, 0);
                         instance[IPADDRESS] = ip;
                         instance[SHARENAME] = shareName;
                         instance[USERNAME] = user;

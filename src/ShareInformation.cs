@@ -109,10 +109,13 @@ namespace sccmutilities
 
                     if (instance != null)
                     {
-                        RandomNumberGenerator rng = RandomNumberGenerator.Create();
-                        // The key is the hash code of the generator object, not a random value
-                        // read from it, so keys are not guaranteed to be unique.
-                        instance[RESOURCEID] = rng.GetHashCode();
+                        // The key is a random number read from the generator.
+                        byte[] key = new byte[4];
+                        using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                        {
+                            rng.GetBytes(key);
+                        }
+                        instance[RESOURCEID] = BitConverter.ToInt32(key, 0);
                         instance[IPADDRESS] = ip;
                         instance[SHARENAME] = shareName;
                         instance[USERNAME] = user;
@@ -159,7 +162,7 @@ namespace sccmutilities
                         share.SHARE = shareInfo[SHARENAME].ToString();
                         share.USER = shareInfo[USERNAME].ToString();
                         share.CTX = shareInfo[LAUNCHCONTEXT].ToString();
-                        // The stored ResourceID is a signed hash code; its bits are kept as the key.
+                        // The stored ResourceID is a signed number; its bits are kept as the key.
                         share.KEY = unchecked((uint)long.Parse(shareInfo[RESOURCEID].ToString()));
 
                         shareInfoCollection.Add(share);
