@@ -120,8 +120,8 @@ namespace sccmutilities
                     managementObject[TASKTYPE] = task.ToString();
                     managementObject.Put();
                 }
-                // Returns true even when CreateInstance returned null and nothing was stored.
-                return true;
+                // Returns false when CreateInstance returned null and nothing was stored.
+                return managementObject != null;
             }
             catch (Exception ex)
             {

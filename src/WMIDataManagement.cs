@@ -179,8 +179,13 @@ namespace sccmutilities
                 arrayList.Clear();
             }
 
-            // Logged on every call; errorMessage stays empty on success.
+            // Logged on every call; errorMessage stays empty on success. A failure is thrown to
+            // the caller, so no backup or export is written without the records.
             DLCUtilLogger.Instance.WriteServerInfo(string.Empty, errorMessage);
+            if (!string.IsNullOrEmpty(errorMessage))
+            {
+                throw new InvalidOperationException(errorMessage);
+            }
             return arrayList;
         }
 
@@ -274,6 +279,11 @@ namespace sccmutilities
                 errorMessage = ex.Message;
             }
             DLCUtilLogger.Instance.WriteServerInfo(string.Empty, errorMessage);
+            // A failure is thrown to the caller, so a partial restore is not taken for a whole one.
+            if (!string.IsNullOrEmpty(errorMessage))
+            {
+                throw new InvalidOperationException(errorMessage);
+            }
         }
 
         #endregion

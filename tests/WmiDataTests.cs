@@ -44,6 +44,12 @@ public class WmiDataTests
             Assert.Single(Dump(from, className));
             Assert.Equal(Dump(from, className), Dump(to, className));
         }
+
+        // A server that is no site fails the backup and the restore instead of passing them empty.
+        string none = TempFile();
+        Assert.Throws<System.InvalidOperationException>(() => new WMIDataManagement("backup-none", string.Empty, null).BackupWMIData(none));
+        Assert.False(File.Exists(none));
+        Assert.Throws<System.InvalidOperationException>(() => new WMIDataManagement("backup-none", string.Empty, null).RestoreWMIData(file));
     }
 
     [Fact]
