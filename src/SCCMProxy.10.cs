@@ -77,6 +77,7 @@ namespace sccmutilities
                 }
                 catch (Exception ex)
                 {
+                    errorString = "Exception:" + ex.Message;
                     DLCUtilLogger.Instance.WriteServerError(string.Empty, "SCCMProxy::GetIdracMacAddresses() - Exception : ", ex);
                 }
             }
@@ -584,8 +585,13 @@ namespace sccmutilities
             }
 
             // The DDR path is read once for the whole run. If it cannot be read it comes back
-            // empty, and every DDR below is then written relative to a bare backslash.
+            // empty, and the run fails before any DDR is written.
             string CfgMgrInbox = getSmsDDRInboxPath(this);
+            if (string.IsNullOrEmpty(CfgMgrInbox))
+            {
+                DLCUtilLogger.Instance.WriteServerError(string.Empty, "Unable to get the DDR inbox path from Configuration Manager");
+                return false;
+            }
 
             foreach (IResultObject wmiObj in sccmIdracs)
             {

@@ -130,9 +130,9 @@ namespace sccmutilities
             finally
             {
                 Monitor.Exit(typeof(SCCMProxy));
+                // Returns the thread to the process identity.
+                windowsImp.Undo();
             }
-            // Returns the thread to the process identity.
-            windowsImp.Undo();
         }
 
         public static void RaiseStatusMessageInSCCM(string statusMsg, string componentName, string sccmHostName, string sccmUserName, System.Security.SecureString sccmPassword, StatusMessageType msgType, StatusMessageSeverity severity)
@@ -410,6 +410,7 @@ namespace sccmutilities
             catch (SmsException ex)
             {
                 // Only SmsException is caught here. Other exception types propagate to the caller.
+                errorString = "Exception:" + ex.Message;
                 DLCUtilLogger.Instance.WriteServerError(string.Empty, "Exception in method ", ex.Message, ex);
             }
             return errorString;
@@ -492,7 +493,7 @@ namespace sccmutilities
                         operationParams.Add("collectionRule", oldRule);
                         // The old rule is deleted before the new one is added, so a rerun does not
                         // leave two rules with the same name. The add below runs even when the
-                        // delete fails.
+                        // delete fails, and the delete error is kept.
                         IResultObject result = collObj.ExecuteMethod("DeleteMembershipRule", operationParams);
 
                         if (result == null)
@@ -503,7 +504,9 @@ namespace sccmutilities
                     }
 
                     // Create a new rule and add it to the collection
-                    CreateNewRuleForCollection(connection, collObj, query, ruleName, out error);
+                    string addError;
+                    CreateNewRuleForCollection(connection, collObj, query, ruleName, out addError);
+                    error += addError;
                 }
                 else
                 {
@@ -514,10 +517,10 @@ namespace sccmutilities
             }
             catch (Exception ex)
             {
+                error = "Exception:" + ex.Message;
                 DLCUtilLogger.Instance.WriteServerError(string.Empty, "Exception in method ", ex.Message, ex);
             }
 
-            // Exceptions leave the error text as it was before the throw, which may be empty.
             return error;
         }
 

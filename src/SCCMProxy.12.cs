@@ -87,7 +87,7 @@ namespace sccmutilities
                     // the query returned results
                     if (sysInfoObj != null)
                     {
-                        IResultObject wmiSys;
+                        IResultObject wmiSys = null;
                         // Only the first matching system is read and deleted; any further matches
                         // are left in place.
                         foreach (IResultObject sysObjSys in sysInfoObj)
@@ -109,7 +109,13 @@ namespace sccmutilities
                         // now we have to delete the corresponding iDRAC table, which is based on smbios guid/netbios name
 
                         // if there is an SMBIOSGUID, then key off teh smbiosguid, otherwise key off Netbios
-                        if (!String.IsNullOrEmpty(SmBiosGUID) && !SmBiosGUID.Equals(ZeroGUID))
+                        // With no system of that resource ID, no controller is deleted either.
+                        if (wmiSys == null)
+                        {
+                            result = "Unable to find system from ResourceID in SMS_R_System";
+                            DLCUtilLogger.Instance.WriteServerError(resourceID, result);
+                        }
+                        else if (!String.IsNullOrEmpty(SmBiosGUID) && !SmBiosGUID.Equals(ZeroGUID))
                         {
                             // Only the part of the GUID from MASK_INDEX onwards is kept. Together
                             // with the leading '%' in the LIKE, this matches any controller GUID

@@ -118,7 +118,8 @@ namespace sccmutilities
             bool isLicensed = false;
             errorString = string.Empty;
 
-            string[] usersplit = sccmUser.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            // A name with no domain part is taken as a user with an empty domain.
+            string[] usersplit = sccmUser.Contains("\\") ? sccmUser.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries) : new string[] { "", sccmUser };
             ImpersonationV2 impobj = new ImpersonationV2();
             impobj.impersonateUser(usersplit[1], usersplit[0], sccmPass);
             try
@@ -171,8 +172,7 @@ namespace sccmutilities
                         DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "sccmProxy::CreateNewDDR: Calling CreateNewHost: IP " + IPAddress[0]);
 
                         // CreateNewHost runs on its own thread. tempStr is written by that thread
-                        // and is not read afterwards here, so its error string is never seen by
-                        // this method or its caller.
+                        // and read once the thread is joined below.
                         ThreadStart ts1 = delegate
                         {
                             tempStr = CreateNewHost(IPAddress[0],
@@ -189,8 +189,7 @@ namespace sccmutilities
                         t1.Start();
                         
                         // The fixed 60-second wait gives CreateNewHost time to start before the
-                        // collections are created. Nothing joins t1, so the host import may still
-                        // be running, or may have failed, when this method returns true.
+                        // collections are created.
                         Thread.Sleep(60000);
                         DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "sccmProxy::CreateNewDDR: Creating Torritix Collections");
 
@@ -207,13 +206,15 @@ namespace sccmutilities
                             Thread t = new Thread(ts);
                             t.Start();
                             // The collection thread is joined, so collection creation has finished
-                            // before retVal is set. The host-import thread is not joined.
+                            // before retVal is set.
                             t.Join();
                         }
 
-                        // A return value of true only means the work was started. It does not mean
-                        // the host was imported.
-                        retVal = true;
+                        // The host-import thread is joined too, so a failed import is returned
+                        // as false with its error.
+                        t1.Join();
+                        errorString = tempStr;
+                        retVal = string.IsNullOrEmpty(tempStr);
                     }
                     else
                     {
@@ -231,7 +232,11 @@ namespace sccmutilities
             {
                 DLCUtilLogger.Instance.WriteServerError(string.Empty, "SCCMProxy::CreateNewDDR() " + errorString, ex);
             }
-            impobj.impersonateUserUndo();
+            finally
+            {
+                // Undone on every return above, too.
+                impobj.impersonateUserUndo();
+            }
             return retVal;
         }
 
@@ -278,8 +283,8 @@ namespace sccmutilities
             // parentIdent must wrap a WindowsIdentity, or this cast throws. That exception is
             // raised before the try block, so no lock is held at that point.
             WindowsIdentity identity = (WindowsIdentity)parentIdent.Identity;
-            // Impersonation is undone only on the normal path. The early returns inside the try
-            // block exit through finally and skip context.Undo.
+            // Impersonation is undone in the finally block, also on the early returns inside the
+            // try block.
             WindowsImpersonationContext context = identity.Impersonate();
 
             //Create a temporary WSMan object to modify credentials to
@@ -548,8 +553,8 @@ namespace sccmutilities
                 {
                     System.Threading.Monitor.Exit(typeof(SCCMProxy));
                 }
+                context.Undo();
             }                
-            context.Undo();
             return errorString;
         }
 

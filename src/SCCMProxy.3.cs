@@ -59,6 +59,8 @@ namespace sccmutilities
             wic = parentIdentity.Impersonate();
 
             // Ensure we are as serial as possible
+            try
+            {
             lock (typeof(SCCMProxy))
             {
                 // Everything from here to the "Releasing lock" log runs under a lock on the type.
@@ -335,12 +337,21 @@ namespace sccmutilities
                 DLCUtilLogger.Instance.WriteServerInfo(string.Empty,
                     "SCCMProxy::CreateNewHostForImportTorritixServers(): Releasing lock for thread:" + hostName);
             }
+            }
+            catch (Exception ex)
+            {
+                retval = ex.Message;
+                DLCUtilLogger.Instance.WriteServerError(string.Empty,
+                    "SCCMProxy::CreateNewHostForImportTorritixServers() Exception:" + retval);
+            }
+            finally
+            {
+                //Close Impersonation handle
+                wic.Undo();
 
-            //Close Impersonation handle
-            wic.Undo();
-
-            //We are done with this device
-            _doneEvents[idx].Set();
+                //We are done with this device
+                _doneEvents[idx].Set();
+            }
             return retval;
         }
 
@@ -448,7 +459,9 @@ namespace sccmutilities
                                 //Impersonate the passed in user
                                 ImpersonationV2 runas = new ImpersonationV2();
 
-                                string[] impersonateParams = sccmUserName.Split('\\');
+                                // A name with no domain part is taken as a user with an empty
+                                // domain.
+                                string[] impersonateParams = sccmUserName.Contains("\\") ? sccmUserName.Split('\\') : new string[] { "", sccmUserName };
 
                                 //Create the DDR structure
                                 DDRFile ddrFileIdrac = new DDRFile("iDRAC",  // Resource Type Name
@@ -653,24 +666,26 @@ namespace sccmutilities
                                 // site queries and WS-Man calls above run under the caller's
                                 // identity.
                                 runas.impersonateUser(impersonateParams[1], impersonateParams[0], sccmPassword);
+                                try
+                                {
+                                    DLCUtilLogger.Instance.WriteServerInfo(string.Empty,
+                                        "SMSRESGEN writing DDR to " + ddrOutputPath + ", IP Address:" + ipAddress);
 
-                                DLCUtilLogger.Instance.WriteServerInfo(string.Empty,
-                                    "SMSRESGEN writing DDR to " + ddrOutputPath + ", IP Address:" + ipAddress);
+                                    // The System DDR is written before the iDRAC DDR. If this write
+                                    // throws, the iDRAC DDR is not written.
+                                    ddrFile.DDRWrite(ddrOutputPath);
 
-                                // The System DDR is written before the iDRAC DDR. If this write
-                                // throws, the iDRAC DDR is not written, and impersonation is not
-                                // undone on that path.
-                                ddrFile.DDRWrite(ddrOutputPath);
+                                    DLCUtilLogger.Instance.WriteServerInfo(string.Empty,
+                                        "SMSRESGEN writing DDR to " + ddrOutputPathIdrac + ", IP Address:" + ipAddress);
 
-                                DLCUtilLogger.Instance.WriteServerInfo(string.Empty,
-                                    "SMSRESGEN writing DDR to " + ddrOutputPathIdrac + ", IP Address:" + ipAddress);
-
-                                // If this write throws, the System DDR has already been written,
-                                // and impersonation is not undone on that path.
-                                ddrFileIdrac.DDRWrite(ddrOutputPathIdrac);
-
-                                //Revert to windows service user context
-                                runas.impersonateUserUndo();
+                                    // If this write throws, the System DDR has already been written.
+                                    ddrFileIdrac.DDRWrite(ddrOutputPathIdrac);
+                                }
+                                finally
+                                {
+                                    //Revert to windows service user context, also when a write throws
+                                    runas.impersonateUserUndo();
+                                }
 
                                 // Reaching this point means both DDRs were written.
                                 DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "DDR write complete");
@@ -817,13 +832,12 @@ namespace sccmutilities
                                 //Impersonate the passed in user
                                 ImpersonationV2 runas = new ImpersonationV2();
 
-                                // An empty or null account gives two empty parts, so the indexing
-                                // below cannot fail on that case. A non-empty name with no
-                                // backslash still gives a single part and fails at index 1.
+                                // An empty or null account gives two empty parts, and a name with
+                                // no backslash an empty domain, so the indexing below cannot fail.
                                 string[] impersonateParams = null;
                                 if (!string.IsNullOrEmpty(sccmUserName))
                                 {
-                                    impersonateParams = sccmUserName.Split('\\');
+                                    impersonateParams = sccmUserName.Contains("\\") ? sccmUserName.Split('\\') : new string[] { "", sccmUserName };
                                 }
                                 else
                                 {
@@ -1040,23 +1054,25 @@ namespace sccmutilities
                                 // An empty account from the branch above is passed as empty user
                                 // and domain. What that does depends on ImpersonationV2.
                                 runas.impersonateUser(impersonateParams[1], impersonateParams[0], sccmPassword);
-                                
-                                DLCUtilLogger.Instance.WriteServerInfo(string.Empty,
-                                    "SMSRESGEN writing DDR to " + ddrOutputPath + ", IP Address:" + ipAddress);
+                                try
+                                {
+                                    DLCUtilLogger.Instance.WriteServerInfo(string.Empty,
+                                        "SMSRESGEN writing DDR to " + ddrOutputPath + ", IP Address:" + ipAddress);
 
-                                // The System DDR goes first. An exception here skips the iDRAC DDR
-                                // and also skips impersonateUserUndo.
-                                ddrFile.DDRWrite(ddrOutputPath);
+                                    // The System DDR goes first. An exception here skips the iDRAC DDR.
+                                    ddrFile.DDRWrite(ddrOutputPath);
 
-                                DLCUtilLogger.Instance.WriteServerInfo(string.Empty,
-                                    "SMSRESGEN writing DDR to " + ddrOutputPathIdrac + ", IP Address:" + ipAddress);
+                                    DLCUtilLogger.Instance.WriteServerInfo(string.Empty,
+                                        "SMSRESGEN writing DDR to " + ddrOutputPathIdrac + ", IP Address:" + ipAddress);
 
-                                // An exception here leaves the System DDR written and the
-                                // impersonation still in place.
-                                ddrFileIdrac.DDRWrite(ddrOutputPathIdrac);
-                                
-                                //Revert to windows service user context
-                                runas.impersonateUserUndo();
+                                    // An exception here leaves the System DDR written.
+                                    ddrFileIdrac.DDRWrite(ddrOutputPathIdrac);
+                                }
+                                finally
+                                {
+                                    //Revert to windows service user context, also when a write throws
+                                    runas.impersonateUserUndo();
+                                }
 
                                 DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "DDR write complete");
                                 // Success clears the status that was left over from the WS-Man

@@ -402,7 +402,8 @@ namespace sccmutilities
 
                 if (!string.IsNullOrEmpty(sccmUserName))
                 {
-                    username = sccmUserName.Split('\\');
+                    // A name with no domain part is taken as a user with an empty domain.
+                    username = sccmUserName.Contains("\\") ? sccmUserName.Split('\\') : new string[] { "", sccmUserName };
                 }
                 else
                 {
@@ -523,10 +524,16 @@ namespace sccmutilities
                 // Impersonation wraps only the write to the inbox share; the WS-Man calls above
                 // run under the current identity.
                 i.impersonateUser(username[1], username[0], sccmPassword);
-
-                DLC.ConfigUtility.Common.DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "SMSRESGEN writing DDR to " + ddrFilePath + ", IP Address:" + ipAddress);
-                ddr.DDRWrite(ddrFilePath);
-                i.impersonateUserUndo();
+                try
+                {
+                    DLC.ConfigUtility.Common.DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "SMSRESGEN writing DDR to " + ddrFilePath + ", IP Address:" + ipAddress);
+                    ddr.DDRWrite(ddrFilePath);
+                }
+                finally
+                {
+                    // Undone also when the write throws.
+                    i.impersonateUserUndo();
+                }
 
                 DLC.ConfigUtility.Common.DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "CreateIdracDDR() - DDR write complete");
                 errorString = string.Empty;

@@ -467,7 +467,7 @@ namespace sccmutilities
 
         /// <summary>
         /// The connection arguments are not used here; the lookup goes through the wqlconnection
-        /// field. A successful empty result overwrites errorString with a fixed message.
+        /// field. An empty result without an error of its own gives a fixed message.
         /// </summary>
         public string getHostNameFromResourceID(string hostname, string sccmUsername, string password, string resourceID, out string errorString)
         {
@@ -484,7 +484,7 @@ namespace sccmutilities
                 hostName = getHostNameFromResourceID(resourceID, out errorString);
                 if(String.IsNullOrEmpty(hostName))
                 {
-                    errorString = "Hostname is NULL or Empty";
+                    errorString = String.IsNullOrEmpty(errorString) ? "Hostname is NULL or Empty" : errorString;
                     DLCUtilLogger.Instance.WriteServerDebug(String.Empty, "SCCMProxy::getHostNameFromResourceID() - Unable to determine HostName");
                 }
                 else

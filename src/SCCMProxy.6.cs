@@ -29,6 +29,7 @@ namespace sccmutilities
             {
                 errorString = ("HostName param is NULL or Empty");
                 DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "SCCMProxy::getSmBiosGuidFromHostname() - Hostname param is NULL");
+                return false;
             }
 
             string wqlQuery = "Select * from SMS_R_IDRAC where NetbiosName = '" + EscapeWqlValue(Hostname) + "'";
@@ -97,6 +98,7 @@ namespace sccmutilities
 			{
 				errorString = ("HostName param is NULL or Empty");
 				DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "SCCMProxy::getSmBiosGuidFromHostname() - Hostname param is NULL");
+				return smBiosGuid;
 			}
 
             string wqlQuery = "Select * from SMS_R_System where NetbiosName = '" + EscapeWqlValue(Hostname) + "'";
@@ -167,6 +169,7 @@ namespace sccmutilities
             {
                 errorString = ("HostName param is NULL or Empty");
                 DLCUtilLogger.Instance.WriteServerError(resourceID, "Resource ID param is NULL");
+                return smBiosGuid;
             }
 
             string wqlQuery = "Select * from SMS_R_System where ResourceID = '" + EscapeWqlValue(resourceID) + "'";
@@ -513,8 +516,7 @@ namespace sccmutilities
                 }
                 catch (ManagementException me)
                 {
-                    // In this overload a ManagementException is only logged; errorString is left
-                    // empty.
+                    errorString = "Exception:" + me.Message;
                     DLCUtilLogger.Instance.WriteServerError(string.Empty, "SCCMProxy::getWSManCredentials()", me);
                 }
             }
@@ -596,6 +598,7 @@ namespace sccmutilities
                 }
                 catch (ManagementException me)
                 {
+                    errorString = "Exception:" + me.Message;
                     DLCUtilLogger.Instance.WriteServerError(string.Empty, "SCCMProxy::getWSManCredentials()", me);
                 }
             }

@@ -535,18 +535,17 @@ namespace sccmutilities
                             // after the loop it reflects only the last advertisement.
                             if (string.IsNullOrEmpty(errorString) && !string.IsNullOrEmpty(collName))
                             {
-                                // Dictionary.Add throws ArgumentException on a duplicate
-                                // advertisement name, and that is not an SmsException, so it
-                                // escapes this method.
-                                metadata.Add(advertName, collName);
+                                // The indexer is used rather than Add, so a duplicate
+                                // advertisement name keeps the later entry instead of throwing.
+                                metadata[advertName] = collName;
                             }    
                             else
                             {
                                 DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "SCCMProxy::getAdvertAndCollectionNames() -Unable to find coll name for Advert : " + advertName + " : " + errorString);
-                                // Both branches add an entry, so every advertisement appears
+                                // Both branches set an entry, so every advertisement name appears
                                 // exactly once in the map, even when its collection name cannot be
                                 // resolved.
-                                metadata.Add(advertName, "Unknown");
+                                metadata[advertName] = "Unknown";
                             }
                         }
                     }
@@ -611,6 +610,7 @@ namespace sccmutilities
                 }
                 catch (Exception ex)
                 {
+                    errorString = "Exception:" + ex.Message;
                     DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "SCCMProxy::getCollectionNameFromID() - Exception : " + ex.Message);
                 }
             }
@@ -640,8 +640,8 @@ namespace sccmutilities
             try
             {
                 // Uses the instance connection without a null check, so a null wqlconnection
-                // throws NullReferenceException. The catch below only logs it and returns an empty
-                // name.
+                // throws NullReferenceException. The catch below reports it in errorString and
+                // returns an empty name.
                 var queryObj = wqlconnection.QueryProcessor.ExecuteQuery(queryString);
                 if (queryObj != null)
                 {
@@ -660,6 +660,7 @@ namespace sccmutilities
             }
             catch (Exception ex)
             {
+                errorString = "Exception:" + ex.Message;
                 DLCUtilLogger.Instance.WriteServerError(string.Empty, "SCCMProxy::getCollectionNameFromID() - Exception : ", ex);
             }
           
@@ -786,8 +787,7 @@ namespace sccmutilities
                 {
 
                     // Uses the instance connection directly, with no null check. Exceptions are
-                    // logged and not reported through errorString, so a failure looks like an
-                    // empty address with no error.
+                    // logged and reported through errorString.
                     var queryObj = wqlconnection.QueryProcessor.ExecuteQuery(queryString);
                     if (queryObj != null)
                     {
@@ -810,6 +810,7 @@ namespace sccmutilities
                 }
                 catch (Exception ex)
                 {
+                    errorString = ex.Message;
                     DLCUtilLogger.Instance.WriteServerError(string.Empty, "SCCMProxy::getIdracIPAddress() - Exception : ", ex);
 
                 }

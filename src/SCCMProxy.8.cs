@@ -52,8 +52,7 @@ namespace sccmutilities
                 }
                 catch (Exception ex)
                 {
-                    // Exceptions are logged but errorString is left empty, so callers see a blank
-                    // address and no error.
+                    errorString = "Exception:" + ex.Message;
                     DLCI.Instance.WriteServerError(string.Empty, "SCCMProxy::getIdracIPAddressFromGUID() - Exception : ", ex);
                 }
             }
@@ -132,6 +131,9 @@ namespace sccmutilities
                             DLCI.Instance.WriteServerInfo(string.Empty, ro["PresentTime"].StringValue);
                             DLCI.Instance.WriteServerInfo(string.Empty, ro["ExpirationTime"].StringValue);
                             DLCI.Instance.WriteServerInfo(string.Empty, ro["MandatoryCountdown"].StringValue);
+                            // Only the first matching advertisement is read, as in the instance
+                            // overload, so a duplicate name cannot trigger a duplicate-key Add.
+                            break;
                         }
                         // advertProps["CollectionID"] throws KeyNotFoundException when the loop
                         // added nothing. The catch below turns that into the generic exception
@@ -244,7 +246,7 @@ namespace sccmutilities
                         // computed above went only into advertProps.
                         DLCI.Instance.WriteServerInfo(string.Empty, ro["MandatoryCountdown"].StringValue);
                         // Only the first matching advertisement is read, so a duplicate name
-                        // cannot trigger a duplicate-key Add here, unlike the static overload.
+                        // cannot trigger a duplicate-key Add here.
                         break;
                     }
                     String CollectName = getCollectionNameFromID(wqlconnection, advertProps["CollectionID"].ToString(), out collectionError);
@@ -500,7 +502,14 @@ namespace sccmutilities
             try
             {
                 // Get the parent collection IDs and add their advertisements if the includesubcollection = 1
-                lstAdvertIds.AddRange(getParentAdvertisements(collId, out errorString));
+                string parentError;
+                lstAdvertIds.AddRange(getParentAdvertisements(collId, out parentError));
+                // An error of the direct query stands. Finding nothing in one query is no error
+                // when the other query found advertisements.
+                if (String.IsNullOrEmpty(errorString) || errorString == "Unable to find instances of SMS_Advertisement")
+                {
+                    errorString = (lstAdvertIds.Count > 0 && parentError == "Unable to find instances of SMS_Advertisement") ? string.Empty : parentError;
+                }
             }
             catch (Exception ex)
             {

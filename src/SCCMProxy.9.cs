@@ -265,6 +265,8 @@ namespace sccmutilities
             // throws an InvalidCastException here.
             WindowsIdentity identity = (WindowsIdentity)threadIdent.Identity;
             WindowsImpersonationContext impersonationContext = identity.Impersonate();
+            try
+            {
             lock (typeof(SCCMProxy))
             {
                 DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "SCCMProxy::InitiateImportColletionCreation() - Acquired Lock" + DateTime.Now.ToString());
@@ -290,9 +292,12 @@ namespace sccmutilities
 
                 }
             }
-            // The Undo call is not in a finally block, so an exception inside the lock leaves the
-            // thread impersonating.
-            impersonationContext.Undo();
+            }
+            finally
+            {
+                // Undone also when the work inside the lock throws.
+                impersonationContext.Undo();
+            }
         }
 
         public static void createTorritixCollections(Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlConnectionManager conn, IPrincipal threadIdent,bool isLicensed)
@@ -312,6 +317,8 @@ namespace sccmutilities
             WindowsIdentity identity = (WindowsIdentity)threadIdent.Identity;
             WindowsImpersonationContext impersonationContext = identity.Impersonate();
 
+            try
+            {
             lock (typeof(SCCMProxy))
             {
                 DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "SCCMProxy::createTorritixCollections() - Acquired Lock" + DateTime.Now.ToString());
@@ -420,8 +427,12 @@ namespace sccmutilities
                     }
                 }
             }
-            // Undo is skipped if anything above throws, which leaves the thread impersonating.
-            impersonationContext.Undo();
+            }
+            finally
+            {
+                // Undone also when anything above throws.
+                impersonationContext.Undo();
+            }
         }
 
         // Executes the given Query string and returns the results

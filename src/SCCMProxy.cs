@@ -326,7 +326,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
             {
                 // Same retry as the instance Connect: the WMI error for user credentials on a
                 // local connection is answered by connecting to the host with no credentials.
-                // errorString stays empty on this path, whether the retry succeeds or fails.
+                // errorString stays empty when the retry succeeds.
                 if ((int)sqe.ErrorCode == unchecked((int)0x80041064))
                 {
                     try
@@ -340,10 +340,12 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                     }
                     catch (Exception ex)
                     {
+                        errorString = string.Format("Caught exception in Connect : {0}", ex.Message);
                         DLCUtilLogger.Instance.WriteServerError(string.Empty, "SCCMProxy::Connect() - Failed to connect locally - Error ", ex);
                         return null;
                     }
                 }
+                errorString = string.Format("Caught exception in Connect : {0}", sqe.Message);
                 DLCUtilLogger.Instance.WriteServerError(string.Empty, "SCCMProxy::Connect() - Failed to connect - Error ", sqe);
                 return null;
             }
@@ -415,11 +417,11 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                         #region validateQuery
                         Dictionary<string, object> inParams = new Dictionary<string, object>();
                         inParams.Add("WQLQuery", query);
-                        // A null result counts as a failed validation. Validation happens only
-                        // when validateQuery is true; otherwise the query goes straight into the
-                        // rule and any error surfaces when the rule is added.
+                        // A null result or a false return value counts as a failed validation.
+                        // Validation happens only when validateQuery is true; otherwise the query
+                        // goes straight into the rule and any error surfaces when the rule is added.
                         IResultObject validation_result = ((ConnectionManagerBase)connection).ExecuteMethod("SMS_CollectionRuleQuery", "ValidateQuery", inParams);
-                        if (validation_result == null)
+                        if (validation_result == null || !validation_result["ReturnValue"].BooleanValue)
                         {
                             errorString = "Validation of query failed";
                             DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "SCCMProxy::createDynamicCollection() " + errorString);
@@ -469,7 +471,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
             }
             catch (SmsException e)
             {
-                errorString = string.Format("Failed to create collection. Error: " + e.Message);
+                errorString = string.Format("Failed to create collection. Error: {0}", e.Message);
                 DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "SCCMProxy::CreateDynamicCollection() - Failed to create coll " + newCollectionName + " : Error: " + e.Message);
             }
             // errorString is set on every path that reaches here; on success it is empty and
@@ -526,7 +528,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                             Dictionary<string, object> inParams = new Dictionary<string, object>();
                             inParams.Add("WQLQuery", query);
                             IResultObject validation_result = ((ConnectionManagerBase)connection).ExecuteMethod("SMS_CollectionRuleQuery", "ValidateQuery", inParams);
-                            if (validation_result == null)
+                            if (validation_result == null || !validation_result["ReturnValue"].BooleanValue)
                             {
                                 errorString = "Validation of query failed";
                                 DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "SCCMProxy::createDynamicCollection() " + errorString);
@@ -580,7 +582,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
             }
             catch (SmsException e)
             {
-                errorString = string.Format("Failed to create collection. Error: " + e.Message);
+                errorString = string.Format("Failed to create collection. Error: {0}", e.Message);
                 DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "SCCMProxy::CreateDynamicCollection() - Failed to create coll " + newCollectionName + " : Error: " + e.Message);
             }
             return retVal;
@@ -628,7 +630,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                             Dictionary<string, object> inParams = new Dictionary<string, object>();
                             inParams.Add("WQLQuery", query);
                             IResultObject validation_result = ((ConnectionManagerBase)connection).ExecuteMethod("SMS_CollectionRuleQuery", "ValidateQuery", inParams);
-                            if (validation_result == null)
+                            if (validation_result == null || !validation_result["ReturnValue"].BooleanValue)
                             {
                                 errorString = "Validation of query failed";
                                 DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "SCCMProxy::createSubCollection() " + errorString);
@@ -688,7 +690,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
             }
             catch (SmsException e)
             {
-                errorString = string.Format("Failed to create subcollection. Error: " + e.Message);
+                errorString = string.Format("Failed to create subcollection. Error: {0}", e.Message);
                 DLCUtilLogger.Instance.WriteServerDebug(string.Empty, string.Format("SCCMProxy::createSubCollection() -Failed to create coll {0} : Error : {1}", newCollectionName, e.Message));
             }
             return retVal;

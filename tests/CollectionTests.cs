@@ -50,7 +50,7 @@ public class CollectionTests
 
         // The collection is saved before its rule, so a rule that does not parse leaves it empty.
         Assert.False(SCCMProxy.CreateDynamicCollection(connection, "Broken", "broken", true, "SELECT FROM", "Bad", true, out error));
-        Assert.StartsWith("Failed to create collection", error);
+        Assert.Equal("Validation of query failed", error);
         Assert.Empty(site.Rules("Broken"));
     }
 

@@ -71,9 +71,16 @@ public class DiscoveryTests
         // The site already knows the server's first MAC under another name.
         site.Add("SMS_R_System", "ResourceID", 16777300, "NetbiosName", "web0201", "MACAddresses", new[] { "00:11:00:00:01:01" });
         StandInController.Add("127.0.2.1", Controller("idrac", "Pa55"));
-        SCCMProxy.CreateDoneEvents(2);
-        SCCMProxy._doneEvents[0] = new ManualResetEvent(false);
-        SCCMProxy._doneEvents[1] = new ManualResetEvent(false);
+        StandInController.Add("127.0.2.3", Controller("idrac", "Pa55"));
+        // This iDRAC gives its platform GUID without dashes, which the conversion cannot read.
+        var undashed = Controller("idrac", "Pa55");
+        undashed.SystemView.PlatformGUID = PlatformGuid.Replace("-", string.Empty);
+        StandInController.Add("127.0.2.4", undashed);
+        SCCMProxy.CreateDoneEvents(4);
+        for (int i = 0; i < 4; i++)
+        {
+            SCCMProxy._doneEvents[i] = new ManualResetEvent(false);
+        }
         var results = new List<KeyValuePair<string, string>>();
         SCCMProxy.DDRWriteCompletedDelegate listener = result =>
         {
@@ -89,10 +96,19 @@ public class DiscoveryTests
                 new string[0], new string[0], "IMP", new string[0], out error, "Rack 7", 0, true, "SVC0201", "N201", "Custom", "q7"));
             Assert.True(SCCMProxy.CreateNewDDRForImportTorritixServers("SRV0202", "import", @"CORP\sccm", Site.Secure("pw"), new[] { "127.0.2.99" },
                 new string[0], new string[0], "IMP", new string[0], out error, "Rack 7", 1, true, "SVC0202", "N202", "Custom", "q7"));
+            // An account with no domain part.
+            Assert.True(SCCMProxy.CreateNewDDRForImportTorritixServers("SRV0203", "import", "sccm", Site.Secure("pw"), new[] { "127.0.2.3" },
+                new string[0], new string[0], "IMP", new string[0], out error, "Rack 7", 2, true, "SVC0203", "N203", "Custom", "q7"));
+            Assert.True(SCCMProxy.CreateNewDDRForImportTorritixServers("SRV0204", "import", @"CORP\sccm", Site.Secure("pw"), new[] { "127.0.2.4" },
+                new string[0], new string[0], "IMP", new string[0], out error, "Rack 7", 3, true, "SVC0204", "N204", "Custom", "q7"));
             Assert.True(WaitHandle.WaitAll(SCCMProxy._doneEvents, 60000));
-            Assert.True(SpinWait.SpinUntil(() => results.Count == 2, 30000));
+            Assert.True(SpinWait.SpinUntil(() => results.Count == 4, 30000));
             Assert.Contains(new KeyValuePair<string, string>("127.0.2.1", string.Empty), results);
             Assert.Contains(new KeyValuePair<string, string>("127.0.2.99", "Unable to determine mac address for host SRV0202"), results);
+            Assert.Contains(new KeyValuePair<string, string>("127.0.2.3", string.Empty), results);
+            Assert.True(File.Exists(Path.Combine(inbox, "Idrac-SRV0203.ddr")));
+            // A failure inside the import comes back as its result.
+            Assert.Contains(results, r => r.Key == "127.0.2.4" && r.Value.Length > 0);
 
             // With no system record of its name, the server gets an iDRAC DDR only.
             Assert.False(File.Exists(Path.Combine(inbox, "SRV0201.ddr")));
@@ -122,6 +138,10 @@ public class DiscoveryTests
         site.Add("SMS_R_System", "ResourceID", 301, "NetbiosName", "SRV0301", "SMSUniqueIdentifier", "GUID:301", "MACAddresses", new[] { "00:11:00:00:01:02" });
         StandInController.Add("127.0.3.1", Controller("idrac", "Pa55"));
 
+        // Without a DDR path in the site's settings the run fails.
+        site.All("SMS_Torritix_OOBConfig_Settings").Single().Delete();
+        Assert.False(site.Proxy().UpdateServerEntries());
+        inbox = site.Inbox();
         Assert.True(site.Proxy().UpdateServerEntries());
 
         string idrac = File.ReadAllText(Path.Combine(inbox, "Idrac-SRV0301.ddr"));

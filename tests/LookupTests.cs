@@ -175,6 +175,13 @@ public class LookupTests
         Assert.Equal(new[] { "Deploy OS" }, SCCMProxy.getAdvertForCollectionId("ADV00011", "adverts", string.Empty, null, out error));
         Assert.Equal(new[] { "ADV00010" }, proxy.getAllParentCollectionIDs("ADV00011", out error));
         Assert.Equal(new[] { "Deploy OS", "Patch" }, proxy.getAdvertForCollectionId("ADV00011", out error));
+        // The parent has advertisements of its own but none inherited, which is no error.
+        Assert.Equal(new[] { "Patch" }, proxy.getAdvertForCollectionId("ADV00010", out error));
+        Assert.Equal(string.Empty, error);
+
+        // Two advertisements of one name.
+        site.Add("SMS_Advertisement", "AdvertisementName", "Patch", "CollectionID", "ADV00011", "AdvertFlags", 0, "IncludeSubCollection", false);
+        Assert.Equal(new[] { "Deploy OS", "Patch" }, SCCMProxy.getAdvertAndCollectionNames(site.Connect(), out error).Keys);
     }
 
     [Fact]
@@ -203,6 +210,7 @@ public class LookupTests
     {
         var site = Inventory("delete-server");
         var proxy = site.Proxy();
+        Assert.Equal("Unable to find system from ResourceID in SMS_R_System", proxy.DeleteServer("999"));
         Assert.Equal(string.Empty, proxy.DeleteServer("101"));
         Assert.Equal(string.Empty, proxy.DeleteServer("102"));
         Assert.Empty(site.All("SMS_R_System"));
