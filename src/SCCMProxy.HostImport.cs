@@ -388,7 +388,7 @@ namespace sccmutilities
             // Up to 24 driver pack polls are allowed. Only the OSD3 in-progress reply waits 30 s
             // between polls, so the worst case is about 24 x 30 s = 12 minutes, all inside the
             // caller's lock.
-            uint retries = (uint)24;
+            uint retries = 24;
             uint retries_cnt = 0;
 
             //
@@ -765,7 +765,7 @@ namespace sccmutilities
             string[] resourceNames = { "Torritix iDRAC" };
             // This is the same 24-poll limit used in ModifyHostUsingDDR, up to about 12 minutes
             // when every reply is OSD3.
-            uint retries = (uint)24;
+            uint retries = 24;
             uint retries_cnt = 0;
 
             //

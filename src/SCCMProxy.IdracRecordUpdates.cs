@@ -181,7 +181,7 @@ namespace sccmutilities
 
                 // Connects with no user name and no password.
                 WqlConnectionManager conn = SCCMProxy.Connect( sccmHostName,
-                                             string.Empty, (SecureString)null, out errorStr);
+                                             string.Empty, null, out errorStr);
                 if ((conn != null) && (string.IsNullOrEmpty(errorStr)))
                 {
                     string idracQuery = string.Format("Select * from SMS_R_iDRAC where NetbiosName = '{0}'", EscapeWqlValue(hostName));
@@ -282,7 +282,7 @@ namespace sccmutilities
                 string errorStr = string.Empty;
 
                 WqlConnectionManager conn = SCCMProxy.Connect(sccmHostName,
-                                             string.Empty, (SecureString)null, out errorStr);
+                                             string.Empty, null, out errorStr);
                 if ((conn != null) && (string.IsNullOrEmpty(errorStr)))
                 {
                     string idracQuery = string.Format("Select * from SMS_R_iDRAC where NetbiosName = '{0}'", EscapeWqlValue(serviceTag));
@@ -374,7 +374,7 @@ namespace sccmutilities
                 string errorStr = string.Empty;
 
                 WqlConnectionManager conn = SCCMProxy.Connect(sccmHostName,
-                                             string.Empty, (SecureString)null, out errorStr);
+                                             string.Empty, null, out errorStr);
                 if ((conn != null) && (string.IsNullOrEmpty(errorStr)))
                 {
                     string idracQuery = string.Format("Select * from SMS_R_iDRAC where NetbiosName = '{0}'", EscapeWqlValue(hostName));

@@ -93,7 +93,7 @@ namespace sccmutilities
                         foreach (IResultObject sysObjSys in sysInfoObj)
                         {
                             // get the first object
-                            wmiSys = sysObjSys as IResultObject;
+                            wmiSys = sysObjSys;
                             wmiSys.Get();
 
                             // store the smbios guid and netbios name
@@ -130,9 +130,8 @@ namespace sccmutilities
                                 foreach (IResultObject idracSys in SysInfoiDrac)
                                 {
                                     //get the first object
-                                    IResultObject sysInfoD = idracSys as IResultObject;
-                                    sysInfoD.Get();
-                                    sysInfoD.Delete();
+                                    idracSys.Get();
+                                    idracSys.Delete();
                                     break;
                                 }
                             }
@@ -297,7 +296,7 @@ namespace sccmutilities
                         foreach (IResultObject dracObjSys in dracInstanceResult)
                         {
                             // get the first object
-                            wmiDrac = dracObjSys as IResultObject;
+                            wmiDrac = dracObjSys;
                             wmiDrac.Get();
                             result = wmiDrac.PropertyList;
                             break;
@@ -380,7 +379,7 @@ namespace sccmutilities
                 ddrFile.DDRAddStringArray("MAC Addresses", smsrIDRAC.MACAddresses, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_KEY | DDRFile.DDRPropertyFlagsEnum.ADDPROP_ARRAY);
             }
             ddrFile.DDRAddString("OSName", smsrIDRAC.OSName, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
-            ddrFile.DDRAddInteger("ResourceType", (Int32)smsrIDRAC.ResourceType, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
+            ddrFile.DDRAddInteger("ResourceType", smsrIDRAC.ResourceType, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
             ddrFile.DDRAddString("Driver Pack Version", smsrIDRAC.DriverPackVersion, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
             
 

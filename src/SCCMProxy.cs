@@ -396,7 +396,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
             bool retVal = false;
             try
             {
-                IResultObject newCollection = ((ConnectionManagerBase)connection).CreateInstance("SMS_Collection");
+                IResultObject newCollection = connection.CreateInstance("SMS_Collection");
                 if (newCollection != null)
                 {
                     #region init new collection
@@ -420,7 +420,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                         // A null result or a false return value counts as a failed validation.
                         // Validation happens only when validateQuery is true; otherwise the query
                         // goes straight into the rule and any error surfaces when the rule is added.
-                        IResultObject validation_result = ((ConnectionManagerBase)connection).ExecuteMethod("SMS_CollectionRuleQuery", "ValidateQuery", inParams);
+                        IResultObject validation_result = connection.ExecuteMethod("SMS_CollectionRuleQuery", "ValidateQuery", inParams);
                         if (validation_result == null || !validation_result["ReturnValue"].BooleanValue)
                         {
                             errorString = "Validation of query failed";
@@ -429,7 +429,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                         }
                         #endregion
                     }
-                    IResultObject query_rule = ((ConnectionManagerBase)connection).CreateInstance("SMS_CollectionRuleQuery");//prep collection rule thats will be added for collection
+                    IResultObject query_rule = connection.CreateInstance("SMS_CollectionRuleQuery");//prep collection rule thats will be added for collection
                     if (query_rule != null)
                     {
                         #region Add membership rule to collection
@@ -496,7 +496,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
             bool retVal = false;
             try
             {
-                IResultObject newCollection = ((ConnectionManagerBase)connection).CreateInstance("SMS_Collection");
+                IResultObject newCollection = connection.CreateInstance("SMS_Collection");
                 if (newCollection != null)
                 {
                     #region init new collection
@@ -510,7 +510,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                     // from a not yet populated object.
                     newCollection.Get();
                     #region add sub collection
-                    IResultObject subCollection1 = ((ConnectionManagerBase)connection).CreateInstance("SMS_CollectToSubCollect");
+                    IResultObject subCollection1 = connection.CreateInstance("SMS_CollectToSubCollect");
                     if (subCollection1 != null)
                     {
                         // Linking to COLLROOT places the new collection at the top level of the
@@ -527,7 +527,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                         {
                             Dictionary<string, object> inParams = new Dictionary<string, object>();
                             inParams.Add("WQLQuery", query);
-                            IResultObject validation_result = ((ConnectionManagerBase)connection).ExecuteMethod("SMS_CollectionRuleQuery", "ValidateQuery", inParams);
+                            IResultObject validation_result = connection.ExecuteMethod("SMS_CollectionRuleQuery", "ValidateQuery", inParams);
                             if (validation_result == null || !validation_result["ReturnValue"].BooleanValue)
                             {
                                 errorString = "Validation of query failed";
@@ -536,7 +536,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                             }
                         }
                         #endregion
-                        IResultObject query_rule = ((ConnectionManagerBase)connection).CreateInstance("SMS_CollectionRuleQuery");//prep collection rule thats will be added for collection
+                        IResultObject query_rule = connection.CreateInstance("SMS_CollectionRuleQuery");//prep collection rule thats will be added for collection
                         if (query_rule != null)
                         {
                             #region Add membership rule to collection
@@ -604,7 +604,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
             bool retVal = false;
             try
             {
-                IResultObject newCollection = ((ConnectionManagerBase)connection).CreateInstance("SMS_Collection");
+                IResultObject newCollection = connection.CreateInstance("SMS_Collection");
                 if (newCollection != null)
                 {
                     #region init new collection
@@ -617,7 +617,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                     // CollectionID that is used to link the new collection under the parent.
                     newCollection.Get();
                     #region add sub collection
-                    IResultObject subCollection1 = ((ConnectionManagerBase)connection).CreateInstance("SMS_CollectToSubCollect");
+                    IResultObject subCollection1 = connection.CreateInstance("SMS_CollectToSubCollect");
                     if (subCollection1 != null)
                     {
                         subCollection1["parentCollectionID"].StringValue = existingParentCollectionID;
@@ -629,7 +629,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                         {
                             Dictionary<string, object> inParams = new Dictionary<string, object>();
                             inParams.Add("WQLQuery", query);
-                            IResultObject validation_result = ((ConnectionManagerBase)connection).ExecuteMethod("SMS_CollectionRuleQuery", "ValidateQuery", inParams);
+                            IResultObject validation_result = connection.ExecuteMethod("SMS_CollectionRuleQuery", "ValidateQuery", inParams);
                             if (validation_result == null || !validation_result["ReturnValue"].BooleanValue)
                             {
                                 errorString = "Validation of query failed";
@@ -638,7 +638,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                             }
                         }
                         #endregion
-                        IResultObject query_rule = ((ConnectionManagerBase)connection).CreateInstance("SMS_CollectionRuleQuery");//prep collection rule thats will be added for collection
+                        IResultObject query_rule = connection.CreateInstance("SMS_CollectionRuleQuery");//prep collection rule thats will be added for collection
                         if (query_rule != null)
                         {
                             #region Add membership rule to collection
@@ -654,7 +654,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                                 // GetInstance returns null, the call below throws, and an
                                 // exception that is not an SmsException is not caught by this
                                 // method.
-                                IResultObject parentCollection = ((ConnectionManagerBase)connection).GetInstance("SMS_Collection.CollectionID='" + existingParentCollectionID + "'");
+                                IResultObject parentCollection = connection.GetInstance("SMS_Collection.CollectionID='" + existingParentCollectionID + "'");
                                 Dictionary<string, Object> inParams_refresh = new Dictionary<string, Object>();
                                 inParams_refresh.Add("IncludeSubCollections", false);
                                 parentCollection.ExecuteMethod("RequestRefresh", inParams_refresh);
@@ -717,7 +717,7 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
 
             try
             {
-                var results = ((ConnectionManagerBase)conn).QueryProcessor.ExecuteQuery(query);
+                var results = conn.QueryProcessor.ExecuteQuery(query);
                 // When several collections share the name, each match overwrites retVal, so the ID
                 // of the last row returned wins. With no match, the empty string is returned.
                 foreach (IResultObject result in results)
