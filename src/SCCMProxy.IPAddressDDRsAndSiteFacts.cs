@@ -67,33 +67,33 @@ namespace sccmutilities
                         // The host name given by the caller, not the one stored in the record,
                         // becomes the DDR's Netbios Name.
                         hostName = hostName == null ? string.Empty : hostName;
-                        ddr.DDRAddString("Netbios Name", hostName, 64, (DDRFile.DDRPropertyFlagsEnum)68);
-                        ddr.DDRAddString("ProvisioningMethod", "Imported", 64, (DDRFile.DDRPropertyFlagsEnum)68);
-                        ddr.DDRAddString("Computer Name", hostName, 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                        ddr.DDRAddString("Netbios Name", hostName, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
+                        ddr.DDRAddString("ProvisioningMethod", "Imported", 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
+                        ddr.DDRAddString("Computer Name", hostName, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
                         serviceTag = serviceTag == null ? string.Empty : serviceTag;
-                        ddr.DDRAddString("Service Tag", serviceTag, 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                        ddr.DDRAddString("Service Tag", serviceTag, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
                         nodeID = nodeID == null ? string.Empty : nodeID;
-                        ddr.DDRAddString("Node ID", nodeID == null ? string.Empty : nodeID, 64, (DDRFile.DDRPropertyFlagsEnum)0);
-                        ddr.DDRAddStringArray("Resource Names", resourceID, 128, (DDRFile.DDRPropertyFlagsEnum)0);
-                        ddr.DDRAddString("Description", "Contoso iDRAC", 64, (DDRFile.DDRPropertyFlagsEnum)132);
+                        ddr.DDRAddString("Node ID", nodeID == null ? string.Empty : nodeID, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
+                        ddr.DDRAddStringArray("Resource Names", resourceID, 128, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
+                        ddr.DDRAddString("Description", "Contoso iDRAC", 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME2);
                         ipAddresses = ipAddresses == null ? string.Empty : ipAddresses;
                         // The new address replaces the stored IPAddresses value, which is not
                         // written.
-                        ddr.DDRAddString("IP Addresses", updatedIPAddress, 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                        ddr.DDRAddString("IP Addresses", updatedIPAddress, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
                         smbiosGUID = smbiosGUID == null ? string.Empty : smbiosGUID;
-                        ddr.DDRAddString("SMBIOS GUID", smbiosGUID, 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                        ddr.DDRAddString("SMBIOS GUID", smbiosGUID, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
                         model = model == null ? string.Empty : model;
-                        ddr.DDRAddString("Model", model, 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                        ddr.DDRAddString("Model", model, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
 
                         ipSubnets = ipSubnets == null ? string.Empty : ipSubnets;
-                        ddr.DDRAddString("IP Subnets", ipSubnets, 64, (DDRFile.DDRPropertyFlagsEnum)1);
+                        ddr.DDRAddString("IP Subnets", ipSubnets, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_REPLACE);
 
-                        ddr.DDRAddStringArray("MAC Addresses", macAddresses, 64, (DDRFile.DDRPropertyFlagsEnum)24);
-                        ddr.DDRAddString("OSName", "", 64, (DDRFile.DDRPropertyFlagsEnum)132);
-                        ddr.DDRAddStringArray("Drivers Available For", driversAvailFor, 128, (DDRFile.DDRPropertyFlagsEnum)16);
+                        ddr.DDRAddStringArray("MAC Addresses", macAddresses, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_KEY | DDRFile.DDRPropertyFlagsEnum.ADDPROP_ARRAY);
+                        ddr.DDRAddString("OSName", "", 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME2);
+                        ddr.DDRAddStringArray("Drivers Available For", driversAvailFor, 128, DDRFile.DDRPropertyFlagsEnum.ADDPROP_ARRAY);
 
                         driverPackVersion = driverPackVersion == null ? string.Empty : driverPackVersion;
-                        ddr.DDRAddString("Driver Pack Version", driverPackVersion, 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                        ddr.DDRAddString("Driver Pack Version", driverPackVersion, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
 
                         // The file name is keyed on the service tag, so an empty tag gives
                         // "Idrac-.ddr".
@@ -171,12 +171,12 @@ namespace sccmutilities
                         string[] macAddresses = wqlIdrac["MACAddresses"].StringArrayValue;
 
                         hostName = hostName == null ? string.Empty : hostName;
-                        ddr.DDRAddString("Netbios Name", hostName, 64, (DDRFile.DDRPropertyFlagsEnum)68);
-                        ddr.DDRAddString("Computer Name", hostName, 64, (DDRFile.DDRPropertyFlagsEnum)0);
-                        ddr.DDRAddString("IP Addresses", updatedIPAddress, 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                        ddr.DDRAddString("Netbios Name", hostName, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
+                        ddr.DDRAddString("Computer Name", hostName, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
+                        ddr.DDRAddString("IP Addresses", updatedIPAddress, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
                         smbiosGUID = smbiosGUID == null ? string.Empty : smbiosGUID;
-                        ddr.DDRAddString("SMBIOS GUID", smbiosGUID, 64, (DDRFile.DDRPropertyFlagsEnum)0);
-                        ddr.DDRAddStringArray("MAC Addresses", macAddresses, 64, (DDRFile.DDRPropertyFlagsEnum)24);
+                        ddr.DDRAddString("SMBIOS GUID", smbiosGUID, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
+                        ddr.DDRAddStringArray("MAC Addresses", macAddresses, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_KEY | DDRFile.DDRPropertyFlagsEnum.ADDPROP_ARRAY);
 
                         // This file name uses the trimmed NetbiosName from the record, not the
                         // caller's hostName.
@@ -249,10 +249,10 @@ namespace sccmutilities
 
                         // hostName is passed as given here, without the null-to-empty step used in
                         // the other variants.
-                        ddr.DDRAddString("Netbios Name", hostName, 64, (DDRFile.DDRPropertyFlagsEnum)68);
-                        ddr.DDRAddString("Computer Name", hostName, 64, (DDRFile.DDRPropertyFlagsEnum)0);
-                        ddr.DDRAddString("IP Addresses", updatedIPAddress, 64, (DDRFile.DDRPropertyFlagsEnum)0);
-                        ddr.DDRAddString("SMBIOS GUID", smbiosGUID, 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                        ddr.DDRAddString("Netbios Name", hostName, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
+                        ddr.DDRAddString("Computer Name", hostName, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
+                        ddr.DDRAddString("IP Addresses", updatedIPAddress, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
+                        ddr.DDRAddString("SMBIOS GUID", smbiosGUID, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
 
                         string ddrFileName = "Idrac-" + diHostName + ".ddr";
 
@@ -321,10 +321,10 @@ namespace sccmutilities
                         string[] macAddresses = wqlIdrac["MACAddresses"].StringArrayValue;
 
                         hostName = hostName == null ? string.Empty : hostName;
-                        ddr.DDRAddString("Netbios Name", hostName, 64, (DDRFile.DDRPropertyFlagsEnum)68);
-                        ddr.DDRAddString("Computer Name", hostName, 64, (DDRFile.DDRPropertyFlagsEnum)0);
-                        ddr.DDRAddString("IP Addresses", updatedIPAddress, 64, (DDRFile.DDRPropertyFlagsEnum)0);
-                        ddr.DDRAddStringArray("MAC Addresses", macAddresses, 64, (DDRFile.DDRPropertyFlagsEnum)24);
+                        ddr.DDRAddString("Netbios Name", hostName, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
+                        ddr.DDRAddString("Computer Name", hostName, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
+                        ddr.DDRAddString("IP Addresses", updatedIPAddress, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
+                        ddr.DDRAddStringArray("MAC Addresses", macAddresses, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_KEY | DDRFile.DDRPropertyFlagsEnum.ADDPROP_ARRAY);
 
                         string ddrFileName = "Idrac-" + diHostName + ".ddr";
 
@@ -414,37 +414,37 @@ namespace sccmutilities
 
                 DDRFile ddr = new DDRFile("iDRAC", "CustomAgent", siteCode);
 
-                ddr.DDRAddString("Netbios Name", hostName, 64, (DDRFile.DDRPropertyFlagsEnum)68);
-                ddr.DDRAddString("ProvisioningMethod", "Imported", 64, (DDRFile.DDRPropertyFlagsEnum)68);
+                ddr.DDRAddString("Netbios Name", hostName, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
+                ddr.DDRAddString("ProvisioningMethod", "Imported", 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
 
                 if (isLicensed)
                 {
-                    ddr.DDRAddString("Licensed", "Yes", 64, (DDRFile.DDRPropertyFlagsEnum)68);
+                    ddr.DDRAddString("Licensed", "Yes", 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
                 }
                 else
                 {
-                    ddr.DDRAddString("Licensed", "No", 64, (DDRFile.DDRPropertyFlagsEnum)68);
+                    ddr.DDRAddString("Licensed", "No", 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME);
                 }
 
-                ddr.DDRAddString("Computer Name", hostName, 64, (DDRFile.DDRPropertyFlagsEnum)0);
-                ddr.DDRAddStringArray("Resource Names", resourceNames, 128, (DDRFile.DDRPropertyFlagsEnum)0);
-                ddr.DDRAddString("Description", "Contoso iDRAC", 64, (DDRFile.DDRPropertyFlagsEnum)132);
-                ddr.DDRAddString("IP Addresses", ipAddress, 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                ddr.DDRAddString("Computer Name", hostName, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
+                ddr.DDRAddStringArray("Resource Names", resourceNames, 128, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
+                ddr.DDRAddString("Description", "Contoso iDRAC", 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME2);
+                ddr.DDRAddString("IP Addresses", ipAddress, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
 
                 if (!String.IsNullOrEmpty(smbiosguid))
                 {
-                    ddr.DDRAddString("SMBIOS GUID", smbiosguid, 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                    ddr.DDRAddString("SMBIOS GUID", smbiosguid, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
                 }
 
                 if (!String.IsNullOrEmpty(Model))
                 {
-                    ddr.DDRAddString("Model", Model, 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                    ddr.DDRAddString("Model", Model, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
                 }
 
                 // The name is only a switch here; the value written is the query ID.
                 if (!String.IsNullOrEmpty(customcollection))
                 {
-                    ddr.DDRAddString("CustomCollectionName", customcollectionqueryid, 128, (DDRFile.DDRPropertyFlagsEnum)0);
+                    ddr.DDRAddString("CustomCollectionName", customcollectionqueryid, 128, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
                 }
 
                 ipSubnetsWQL = wsmanProxyObj.getIdracSubnetMask(out errorString);
@@ -456,7 +456,7 @@ namespace sccmutilities
                 }
                 if (!String.IsNullOrEmpty(ipSubnetsWQL) && String.IsNullOrEmpty(errorString))
                 {
-                    ddr.DDRAddString("IP Subnets", ipSubnetsWQL, 64, (DDRFile.DDRPropertyFlagsEnum)1);
+                    ddr.DDRAddString("IP Subnets", ipSubnetsWQL, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_REPLACE);
                 }
 
                 // Cleared so the MAC check below sees only the error from its own call.
@@ -466,10 +466,10 @@ namespace sccmutilities
                 // otherwise the property is left out of the DDR.
                 if (returnedMacAddresses != null && returnedMacAddresses.Length > 0 && String.IsNullOrEmpty(errorString))
                 {
-                    ddr.DDRAddStringArray("MAC Addresses", returnedMacAddresses, 64, (DDRFile.DDRPropertyFlagsEnum)24);
+                    ddr.DDRAddStringArray("MAC Addresses", returnedMacAddresses, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_KEY | DDRFile.DDRPropertyFlagsEnum.ADDPROP_ARRAY);
                 }
 
-                ddr.DDRAddString("OSName", "", 64, (DDRFile.DDRPropertyFlagsEnum)132);
+                ddr.DDRAddString("OSName", "", 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NAME2);
 
                 //Code change to make sure the SCCM Discovery is waiting for the OSD to finish
                 //Steps-
@@ -494,22 +494,22 @@ namespace sccmutilities
                         {
                             // Any failure that is not OSD3 stops retrying at once and records the
                             // version as Unknown.
-                            ddr.DDRAddString("Driver Pack Version", "Unknown", 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                            ddr.DDRAddString("Driver Pack Version", "Unknown", 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
                             break;
                         }
                     }
                     else
                     {
-                        ddr.DDRAddStringArray("Drivers Available For", returnedDriversAvailableCategories, 128, (DDRFile.DDRPropertyFlagsEnum)16);
+                        ddr.DDRAddStringArray("Drivers Available For", returnedDriversAvailableCategories, 128, DDRFile.DDRPropertyFlagsEnum.ADDPROP_ARRAY);
                         // Driver categories were found but no version came back, so Unknown is
                         // written so the property is never empty.
                         if (String.IsNullOrEmpty(ddrDriverPackVersion))
                         {
-                            ddr.DDRAddString("Driver Pack Version", "Unknown", 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                            ddr.DDRAddString("Driver Pack Version", "Unknown", 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
                         }
                         else
                         {
-                            ddr.DDRAddString("Driver Pack Version", ddrDriverPackVersion, 64, (DDRFile.DDRPropertyFlagsEnum)0);
+                            ddr.DDRAddString("Driver Pack Version", ddrDriverPackVersion, 64, DDRFile.DDRPropertyFlagsEnum.ADDPROP_NONE);
                         }
                         break;
                     }
