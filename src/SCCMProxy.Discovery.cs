@@ -107,7 +107,6 @@ namespace sccmutilities
                                         string[] MACAddress, string siteCode,
                                         string[] osNames, out string errorString)
         {
-            string macReplaced = string.Empty;
             string tempStr = string.Empty;
             string username= string.Empty;
             SecureString password = null;
@@ -573,7 +572,6 @@ namespace sccmutilities
         {
             DLCUtilLogger.Instance.WriteServerDebug(string.Empty, "CreateNewDDRForImportTorritixServers() Call: hostName=" + hostName + " IPAddress=" + IPAddress.Length + " IPSubnet=" + IPSubnet.Length + " MACAddress=" + MACAddress.Length + " osNames=" + osNames.Length);
 
-            string macReplaced = string.Empty;
             string tempStr = string.Empty;
             string username = string.Empty;
             SecureString password = null;
@@ -684,13 +682,6 @@ namespace sccmutilities
         public static bool CreateNonWinCollection(string collection, string sccmHost,
                                       string sccmUser, SecureString sccmPass, out string errorString, string OSName)
         {
-            string macReplaced = string.Empty;
-            string tempStr = string.Empty;
-            string username = string.Empty;
-            SecureString password = null;
-            // skipCAcheck and skipCNcheck are strings here and are not read in this method.
-            string skipCAcheck = string.Empty;
-            string skipCNcheck = string.Empty;
             bool retVal = false;
             WqlConnectionManager conn = null;
             errorString = string.Empty;

@@ -61,7 +61,6 @@ namespace sccmutilities
             string result = String.Empty;
             string SmBiosGUID = String.Empty;
             string NetbiosName = String.Empty;
-            string results = string.Empty;
             string iDRACManagementMask = String.Empty;
 
             // the resource id is empty or null
@@ -207,7 +206,6 @@ namespace sccmutilities
         public static CollectionStatus GetCollectionStatus(ConnectionManagerBase connection, string collectionID)
         {
             CollectionStatus resultCollectionStatus = CollectionStatus.None;
-            string szErr = String.Empty;
 
             // Not trying to blow away other collections so make sure there is an actual collection id
             if (!String.IsNullOrEmpty(collectionID))

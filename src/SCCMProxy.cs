@@ -120,7 +120,6 @@ namespace sccmutilities
                 try
                 {
                     regRef = RegistryRef.getRegistryRef();
-                    var doamin = regRef.CIDomain;
                     if (string.IsNullOrEmpty(hostName))
                     {
                         hostName = regRef.SiteServerHostName;
@@ -255,7 +254,6 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                 try
                 {
                     regRef = RegistryRef.getRegistryRef();
-                    var doamin = regRef.CIDomain;
                     if (string.IsNullOrEmpty(hostName))
                     {
                         hostName = regRef.SiteServerHostName;
