@@ -111,10 +111,10 @@ namespace sccmutilities
                 {
                     String AdvertisementQuery = String.Format("Select * from SMS_Advertisement WHERE AdvertisementName='{0}'", EscapeWqlValue(AdvertName));
 
-                    IResultObject advert1 = mconnection.QueryProcessor.ExecuteQuery(AdvertisementQuery);
+                    IResultObject adverts = mconnection.QueryProcessor.ExecuteQuery(AdvertisementQuery);
                     // The query runs once to test for any rows and then again to enumerate them.
                     // The first result is used only for the check.
-                    if (!isQueryResultNull(advert1))
+                    if (!isQueryResultNull(adverts))
                     {
                         IResultObject advertisements = mconnection.QueryProcessor.ExecuteQuery(AdvertisementQuery);
                         foreach (IResultObject ro in advertisements)
@@ -180,8 +180,8 @@ namespace sccmutilities
                 String AdvertisementQuery = String.Format("Select * from SMS_Advertisement WHERE AdvertisementName='{0}'", EscapeWqlValue(AdvertName));
                 DLCI.Instance.WriteServerInfo(string.Empty, AdvertisementQuery);
                
-                IResultObject advert1 = wqlconnection.QueryProcessor.ExecuteQuery(AdvertisementQuery);
-                if (!isQueryResultNull(advert1))
+                IResultObject adverts = wqlconnection.QueryProcessor.ExecuteQuery(AdvertisementQuery);
+                if (!isQueryResultNull(adverts))
                 {
                     IResultObject advertisements = wqlconnection.QueryProcessor.ExecuteQuery(AdvertisementQuery);
                     foreach (IResultObject ro in advertisements)
@@ -294,8 +294,8 @@ namespace sccmutilities
                     if (!string.IsNullOrEmpty(collId))
                     {
                         // Use the wql query
-                        IResultObject advert1 = connection.QueryProcessor.ExecuteQuery(strSql);
-                        if (!isQueryResultNull(advert1))
+                        IResultObject adverts = connection.QueryProcessor.ExecuteQuery(strSql);
+                        if (!isQueryResultNull(adverts))
                         {
                             IResultObject advertisements = connection.QueryProcessor.ExecuteQuery(strSql);
                             foreach (IResultObject ro in advertisements)
@@ -344,8 +344,8 @@ namespace sccmutilities
                     if (!string.IsNullOrEmpty(childCollId))
                     {
                         // Use the wql query
-                        IResultObject advert1 = wqlconnection.QueryProcessor.ExecuteQuery(strSql);
-                        if (!isQueryResultNull(advert1))
+                        IResultObject adverts = wqlconnection.QueryProcessor.ExecuteQuery(strSql);
+                        if (!isQueryResultNull(adverts))
                         {
                             IResultObject advertisements = wqlconnection.QueryProcessor.ExecuteQuery(strSql);
                             foreach (IResultObject ro in advertisements)
@@ -415,8 +415,8 @@ namespace sccmutilities
                     if (!string.IsNullOrEmpty(collId))
                     {
                         // Use the wql query
-                        IResultObject advert1 = wqlconnection.QueryProcessor.ExecuteQuery(strSql);
-                        if (!isQueryResultNull(advert1))
+                        IResultObject adverts = wqlconnection.QueryProcessor.ExecuteQuery(strSql);
+                        if (!isQueryResultNull(adverts))
                         {
                             IResultObject advertisements = wqlconnection.QueryProcessor.ExecuteQuery(strSql);
                             foreach (IResultObject ro in advertisements)
@@ -465,8 +465,8 @@ namespace sccmutilities
                     if (!string.IsNullOrEmpty(collId))
                     {
                         // Use the wql query
-                        IResultObject advert1 = wqlconnection.QueryProcessor.ExecuteQuery(strSql);
-                        if (!isQueryResultNull(advert1))
+                        IResultObject adverts = wqlconnection.QueryProcessor.ExecuteQuery(strSql);
+                        if (!isQueryResultNull(adverts))
                         {
                             IResultObject advertisements = wqlconnection.QueryProcessor.ExecuteQuery(strSql);
                             foreach (IResultObject ro in advertisements)

@@ -589,10 +589,10 @@ namespace sccmutilities
                             // whose SMBIOSGUID ends with the part of smbGuid from MASK_INDEX
                             // onward matches. Only the first matching row is used.
                             query = String.Format("Select * from SMS_R_IDRAC WHERE SMBIOSGUID like '%{0}'", smbGuid.Substring(MASK_INDEX));
-                            IResultObject objs2 = wqlconnection.QueryProcessor.ExecuteQuery(query);
-                            if (objs2 != null)
+                            IResultObject idracObjs = wqlconnection.QueryProcessor.ExecuteQuery(query);
+                            if (idracObjs != null)
                             {
-                                foreach (IResultObject idracObj in objs2)
+                                foreach (IResultObject idracObj in idracObjs)
                                 {
                                     idracObj.Get();
                                     // The service tag is read from the controller record's
@@ -614,12 +614,12 @@ namespace sccmutilities
                             // This re-runs the same SMS_R_System query as above, this time to read
                             // NetbiosName for the name-based controller lookup.
                             query = String.Format("Select * from SMS_R_System where ResourceID = '{0}'", EscapeWqlString(resourceID));
-                            IResultObject objs1 = wqlconnection.QueryProcessor.ExecuteQuery(query);
+                            IResultObject systemObjs = wqlconnection.QueryProcessor.ExecuteQuery(query);
 
                             string hostName = string.Empty;
                             // The first row's NetbiosName feeds the name-based SMS_R_IDRAC query
                             // below. If there are no rows, an empty name is searched.
-                            foreach (IResultObject obj in objs1)
+                            foreach (IResultObject obj in systemObjs)
                             {
                                 obj.Get();
                                 hostName = obj["NetbiosName"].StringValue;
@@ -628,10 +628,10 @@ namespace sccmutilities
                             DLCUtilLogger.Instance.WriteServerDebug(String.Empty, "SCCMProxy::getSvcTagFromResourceID() - Netbiosname: " + hostName);
                             query = String.Format("Select * from SMS_R_IDRAC WHERE Netbiosname='{0}'", EscapeWqlString(hostName));
 
-                            IResultObject objs2 = wqlconnection.QueryProcessor.ExecuteQuery(query);
-                            if (objs2 != null)
+                            IResultObject idracObjs = wqlconnection.QueryProcessor.ExecuteQuery(query);
+                            if (idracObjs != null)
                             {
-                                foreach (IResultObject idracObj in objs2)
+                                foreach (IResultObject idracObj in idracObjs)
                                 {
                                     idracObj.Get();
                                     svcTag = idracObj["NetbiosName"].StringValue;

@@ -172,7 +172,7 @@ namespace sccmutilities
 
                         // CreateNewHost runs on its own thread. tempStr is written by that thread
                         // and read once the thread is joined below.
-                        ThreadStart ts1 = delegate
+                        ThreadStart hostThreadStart = delegate
                         {
                             tempStr = CreateNewHost(IPAddress[0],
                                                    iDracTempUName,
@@ -184,8 +184,8 @@ namespace sccmutilities
                         };
 
 
-                        Thread t1 = new Thread(ts1);
-                        t1.Start();
+                        Thread hostThread = new Thread(hostThreadStart);
+                        hostThread.Start();
                         
                         // The fixed 60-second wait gives CreateNewHost time to start before the
                         // collections are created.
@@ -211,7 +211,7 @@ namespace sccmutilities
 
                         // The host-import thread is joined too, so a failed import is returned
                         // as false with its error.
-                        t1.Join();
+                        hostThread.Join();
                         errorString = tempStr;
                         retVal = string.IsNullOrEmpty(tempStr);
                     }
@@ -298,7 +298,7 @@ namespace sccmutilities
                 DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "SCCMProxy::CreateNewHost() - Acquired Lock in create of new host:" + hostName);
 
                 WSManProxy ctempWSMan = new WSManProxy(ipAddress, new AuthInfo(tempUser, tempPass, skipCAcheck, skipCNcheck));
-                WSSystemView ctempWSMan1 = new WSSystemView(ipAddress, new AuthInfo(tempUser, tempPass, skipCAcheck, skipCNcheck));
+                WSSystemView ctempSystemView = new WSSystemView(ipAddress, new AuthInfo(tempUser, tempPass, skipCAcheck, skipCNcheck));
                 SystemView ctempSV = null;
                 string servicetagiDRAC = string.Empty, nodeIDiDRAC = string.Empty;
 
@@ -316,7 +316,7 @@ namespace sccmutilities
                     {
                         Thread.Sleep(SystemViewRetryInterval);
                         DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "SCCMProxy::CreateNewHost() SystemView enumeration during discovery. RETRY_COUNT = " + i);
-                        ctempSV = ctempWSMan1.GetSystemView();
+                        ctempSV = ctempSystemView.GetSystemView();
                         if (ctempSV == null)
                         {
                             DLCUtilLogger.Instance.WriteServerWarn(string.Empty, "SCCMProxy::CreateNewHost() - Warning: Unable to get SystemView enumeration during discovery");

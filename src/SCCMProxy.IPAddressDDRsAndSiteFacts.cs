@@ -397,19 +397,19 @@ namespace sccmutilities
                 siteCode = getSmsSiteCode(connection);
                 string ddrFilePathFormat = getDDRInboxLocation(connection);
 
-                ImpersonationV2 i = new ImpersonationV2();
-                string[] username = null;
+                ImpersonationV2 runas = new ImpersonationV2();
+                string[] impersonateParams = null;
 
                 if (!string.IsNullOrEmpty(sccmUserName))
                 {
                     // A name with no domain part is taken as a user with an empty domain.
-                    username = sccmUserName.Contains("\\") ? sccmUserName.Split('\\') : new string[] { "", sccmUserName };
+                    impersonateParams = sccmUserName.Contains("\\") ? sccmUserName.Split('\\') : new string[] { "", sccmUserName };
                 }
                 else
                 {
-                    // Two empty parts keep username[0] and username[1] valid when no account is
-                    // given.
-                    username = new string[] { "", "" };
+                    // Two empty parts keep impersonateParams[0] and impersonateParams[1] valid
+                    // when no account is given.
+                    impersonateParams = new string[] { "", "" };
                 }
 
                 DDRFile ddr = new DDRFile("iDRAC", "CustomAgent", siteCode);
@@ -520,10 +520,10 @@ namespace sccmutilities
                 string ddrFileName = "Idrac-" + hostName + ".ddr";
                 string ddrFilePath = string.Format(ddrFilePathFormat, ddrFileName);
 
-                DLC.ConfigUtility.Common.DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "Impersonate user using: domain=" + username[0] + ", user=" + username[1]);
+                DLC.ConfigUtility.Common.DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "Impersonate user using: domain=" + impersonateParams[0] + ", user=" + impersonateParams[1]);
                 // Impersonation wraps only the write to the inbox share; the WS-Man calls above
                 // run under the current identity.
-                i.impersonateUser(username[1], username[0], sccmPassword);
+                runas.impersonateUser(impersonateParams[1], impersonateParams[0], sccmPassword);
                 try
                 {
                     DLC.ConfigUtility.Common.DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "SMSRESGEN writing DDR to " + ddrFilePath + ", IP Address:" + ipAddress);
@@ -532,7 +532,7 @@ namespace sccmutilities
                 finally
                 {
                     // Undone also when the write throws.
-                    i.impersonateUserUndo();
+                    runas.impersonateUserUndo();
                 }
 
                 DLC.ConfigUtility.Common.DLCUtilLogger.Instance.WriteServerInfo(string.Empty, "CreateIdracDDR() - DDR write complete");

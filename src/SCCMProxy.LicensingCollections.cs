@@ -579,10 +579,10 @@ namespace sccmutilities
 
             // Every match is loaded with Get, and the last one wins if several collections share
             // the name. Null is returned when none match.
-            foreach (IResultObject result1 in results)
+            foreach (IResultObject collection in results)
             {
-                result1.Get();
-                result = result1;
+                collection.Get();
+                result = collection;
             }
 
             return result;

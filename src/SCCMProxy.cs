@@ -508,17 +508,17 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                     // from a not yet populated object.
                     newCollection.Get();
                     #region add sub collection
-                    IResultObject subCollection1 = connection.CreateInstance("SMS_CollectToSubCollect");
-                    if (subCollection1 != null)
+                    IResultObject subCollectionLink = connection.CreateInstance("SMS_CollectToSubCollect");
+                    if (subCollectionLink != null)
                     {
                         // Linking to COLLROOT places the new collection at the top level of the
                         // collection tree.
-                        subCollection1["parentCollectionID"].StringValue = "COLLROOT";
-                        subCollection1["subCollectionID"].StringValue = newCollection["CollectionID"].StringValue;
+                        subCollectionLink["parentCollectionID"].StringValue = "COLLROOT";
+                        subCollectionLink["subCollectionID"].StringValue = newCollection["CollectionID"].StringValue;
                         // The collection and its parent link are saved before the query is
                         // validated, so a failed validation or rule step leaves an empty
                         // collection on the server, and the method still returns false.
-                        subCollection1.Put();
+                        subCollectionLink.Put();
                         #endregion
                         #region validateQuery
                         if (validateQuery)
@@ -615,12 +615,12 @@ SMS_STATUSMESSAGE_LANGUAGE_NAMEThe preferred language for the returned status me
                     // CollectionID that is used to link the new collection under the parent.
                     newCollection.Get();
                     #region add sub collection
-                    IResultObject subCollection1 = connection.CreateInstance("SMS_CollectToSubCollect");
-                    if (subCollection1 != null)
+                    IResultObject subCollectionLink = connection.CreateInstance("SMS_CollectToSubCollect");
+                    if (subCollectionLink != null)
                     {
-                        subCollection1["parentCollectionID"].StringValue = existingParentCollectionID;
-                        subCollection1["subCollectionID"].StringValue = newCollection["CollectionID"].StringValue;
-                        subCollection1.Put();
+                        subCollectionLink["parentCollectionID"].StringValue = existingParentCollectionID;
+                        subCollectionLink["subCollectionID"].StringValue = newCollection["CollectionID"].StringValue;
+                        subCollectionLink.Put();
                         #endregion
                         #region validateQuery
                         if (validateQuery)
